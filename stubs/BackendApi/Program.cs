@@ -32,7 +32,8 @@ DirectoryUser ProviderUser(Dictionary<string, DirectoryUser> users, string provi
 Reply Yes() => new(true, "", "");
 Reply No(string reason) => new(false, reason, "");
 
-// Each action reads the posted form and answers a reply; the directory is read, and written back, under one lock.
+// Each action reads the posted form and answers a reply; the directory is read, and written back when the action
+// changed it, under one lock.
 void Action(string name, Func<IFormCollection, Dictionary<string, DirectoryUser>, Reply> work) =>
     app.MapPost("/api/" + name, async (HttpRequest request) =>
     {
@@ -41,8 +42,10 @@ void Action(string name, Func<IFormCollection, Dictionary<string, DirectoryUser>
         lock (gate)
         {
             var users = Load();
+            var before = JsonSerializer.Serialize(users, json);
             var reply = work(form, users);
-            File.WriteAllText(directoryFile, JsonSerializer.Serialize(users, json));
+            var after = JsonSerializer.Serialize(users, json);
+            if (after != before) File.WriteAllText(directoryFile, after);
             return Results.Json(reply, json);
         }
     });

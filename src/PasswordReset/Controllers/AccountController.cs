@@ -742,7 +742,7 @@ namespace PasswordReset.Controllers
             AuditActivityText = "User " + model.Username + " successfully verified their account using the Verification.";
             AuditActivityIdentify = "Verification Successful";
             pObject.InsertAuditRecord(AuditActivityText, AuditActivityIdentify, model.Username.ToLower());
-            return View("Reset", "Account", model);
+            return View("Reset", model);
         }
 
         /// <summary>
