@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using MySqlConnector;
 
@@ -47,6 +48,11 @@ public sealed class Portal
 
     public async Task<JsonElement> PostJson(string path, params (string Name, object Value)[] fields) =>
         JsonDocument.Parse((await Post(path, fields)).Body).RootElement;
+
+    /// <summary>A screen's hidden fields, as its form posts them, and more.</summary>
+    public static (string, object)[] Fields(Page screen, params (string, object)[] more) =>
+        Regex.Matches(screen.Body, "<input type=\"hidden\" name=\"(\\w+)\" value=\"([^\"]*)\"")
+            .Select(m => (m.Groups[1].Value, (object)WebUtility.HtmlDecode(m.Groups[2].Value))).Concat(more).ToArray();
 
     static MySqlCommand Command(MySqlConnection connection, string sql, object[] values)
     {

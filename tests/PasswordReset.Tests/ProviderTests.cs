@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace PasswordReset.Tests;
@@ -32,9 +31,6 @@ public class ProviderTests
         return (user, portal, await portal.Post("/Account/Index", ("Username", user)));
     }
 
-    static (string, object)[] Fields(Portal.Page screen, params (string, object)[] more) =>
-        Regex.Matches(screen.Body, "<input type=\"hidden\" name=\"(\\w+)\" value=\"([^\"]*)\"").Select(m => (m.Groups[1].Value, (object)System.Net.WebUtility.HtmlDecode(m.Groups[2].Value))).Concat(more).ToArray();
-
     [Theory]
     [InlineData(2, "Radius", "RADIUSUserName", "RADIUS", "LoginRadius")]
     [InlineData(3, "SecurID", "SecurIDUserID", "SecurID", "LoginSecurID")]
@@ -44,7 +40,7 @@ public class ProviderTests
     {
         var (user, portal, page) = await Verifying(method, screen, column, provider);
         Assert.Contains($"action=\"/Account/{login}\"", page.Body);
-        page = await portal.Post("/Account/" + login, Fields(page, ("PIN", "246810")));
+        page = await portal.Post("/Account/" + login, Portal.Fields(page, ("PIN", "246810")));
         Assert.Equal("/Account/Reset", page.Path);
         Assert.Contains(System.Net.WebUtility.HtmlEncode(user), page.Body);
     }
@@ -53,7 +49,7 @@ public class ProviderTests
     public async Task AWrongCodeIsRefusedWithTheReason()
     {
         var (user, portal, page) = await Verifying(2, "Radius", "RADIUSUserName", "RADIUS");
-        page = await portal.Post("/Account/LoginRadius", Fields(page, ("PIN", "000000")));
+        page = await portal.Post("/Account/LoginRadius", Portal.Fields(page, ("PIN", "000000")));
         Assert.Equal("/Account/LoginRadius", page.Path);
         Assert.Contains("Incorrect passcode", page.Body);
         Assert.Equal("Verification Failed", Portal.Audit(user).Last());
@@ -67,7 +63,7 @@ public class ProviderTests
         var saved = File.ReadAllText(directory);
         var debugRows = Convert.ToInt64(Portal.Scalar("SELECT COUNT(*) FROM DebugInfo"));
         File.WriteAllText(directory, "not a directory");
-        try { page = await portal.Post("/Account/LoginRadius", Fields(page, ("PIN", "246810"))); }
+        try { page = await portal.Post("/Account/LoginRadius", Portal.Fields(page, ("PIN", "246810"))); }
         finally { File.WriteAllText(directory, saved); }
         Assert.Equal("/Error/GenericError", page.Path);
         Assert.Equal(debugRows + 1, Convert.ToInt64(Portal.Scalar("SELECT COUNT(*) FROM DebugInfo")));
@@ -93,8 +89,8 @@ public class ProviderTests
 
         async Task<bool> Answer(string send, string field, string login, string device)
         {
-            var sent = await portal.PostJson("/Account/" + send, Fields(page, ("DeviceName", device)));
-            var reply = await portal.PostJson("/Account/" + login, Fields(page, (field, sent.GetProperty("Message").GetString())));
+            var sent = await portal.PostJson("/Account/" + send, Portal.Fields(page, ("DeviceName", device)));
+            var reply = await portal.PostJson("/Account/" + login, Portal.Fields(page, (field, sent.GetProperty("Message").GetString())));
             return reply.GetProperty("Success").GetBoolean();
         }
         Assert.True(await Answer("SendDuoPush", "pushtxnid", "LoginDuoPush", "approving-phone"));
@@ -102,13 +98,13 @@ public class ProviderTests
         Assert.True(await Answer("SendDuoCall", "txnid", "LoginDuoCall", "approving-phone"));
         Assert.False(await Answer("SendDuoCall", "txnid", "LoginDuoCall", "denying-phone"));
 
-        Assert.True((await portal.PostJson("/Account/SendDuoSMS", Fields(page, ("DeviceName", "approving-phone")))).GetProperty("Success").GetBoolean());
+        Assert.True((await portal.PostJson("/Account/SendDuoSMS", Portal.Fields(page, ("DeviceName", "approving-phone")))).GetProperty("Success").GetBoolean());
         var sms = File.ReadAllLines(Path.Combine(Portal.Root, ".run", "outbox.txt")).Last(l => l.Contains(duoName)).Split('\t')[3];
-        Assert.False((await portal.PostJson("/Account/LoginDuoSMS", Fields(page, ("Passcode", "999999")))).GetProperty("Success").GetBoolean());
-        Assert.True((await portal.PostJson("/Account/LoginDuoSMS", Fields(page, ("Passcode", sms)))).GetProperty("Success").GetBoolean());
+        Assert.False((await portal.PostJson("/Account/LoginDuoSMS", Portal.Fields(page, ("Passcode", "999999")))).GetProperty("Success").GetBoolean());
+        Assert.True((await portal.PostJson("/Account/LoginDuoSMS", Portal.Fields(page, ("Passcode", sms)))).GetProperty("Success").GetBoolean());
 
-        Assert.False((await portal.PostJson("/Account/SendPasscode", Fields(page, ("Passcode", "000000")))).GetProperty("Success").GetBoolean());
-        Assert.True((await portal.PostJson("/Account/SendPasscode", Fields(page, ("Passcode", "135790")))).GetProperty("Success").GetBoolean());
+        Assert.False((await portal.PostJson("/Account/SendPasscode", Portal.Fields(page, ("Passcode", "000000")))).GetProperty("Success").GetBoolean());
+        Assert.True((await portal.PostJson("/Account/SendPasscode", Portal.Fields(page, ("Passcode", "135790")))).GetProperty("Success").GetBoolean());
         page = await portal.Get("/Account/Reset");
         Assert.Contains(System.Net.WebUtility.HtmlEncode(user), page.Body);
     }

@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
+using System.Net.Configuration;
 using System.Net.Mail;
 using System.Security.Cryptography;
 using System.Text;
@@ -353,10 +354,11 @@ namespace PasswordReset.Models
                     pin = string.Concat(bytes.Select(b => (b % 10).ToString()));
                 }
                 var token = ToHex(Encrypt(pin + "¿" + DateTime.UtcNow.AddMinutes(policy.PinCodeExpiryMinutes).Ticks));
-                using (var message = new MailMessage())
-                using (var smtp = new SmtpClient())
+                // Mono's SmtpClient takes only the host from <mailSettings>, so the delivery settings are handed on here.
+                var mail = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+                using (var message = new MailMessage(mail.From, address))
+                using (var smtp = new SmtpClient { DeliveryMethod = mail.DeliveryMethod, PickupDirectoryLocation = mail.SpecifiedPickupDirectory.PickupDirectoryLocation })
                 {
-                    message.To.Add(address);
                     message.Subject = "Password Reset Portal - Temporary PIN Code";
                     message.Body = "Your temporary PIN Code is " + pin + ". It expires in " + policy.PinCodeExpiryMinutes + " minutes.";
                     smtp.Send(message);

@@ -1,0 +1,158 @@
+using System.Text.RegularExpressions;
+using OtpNet;
+using Xunit;
+
+namespace PasswordReset.Tests;
+
+/// <summary>The verification methods whose secret the portal keeps, encrypted: enrolment, then verification.</summary>
+public class SecretTests
+{
+    /// <summary>Saves what the method's enrolment screen posts, with these values, and returns the screen as it then opens.</summary>
+    static async Task<Portal.Page> Enroll(string user, int method, string save, params (string, object)[] values)
+    {
+        var portal = new Portal();
+        var screen = $"/Enroll/RedirectByVerificationMethod?verificationMethod={method}&Username={Uri.EscapeDataString(user)}";
+        var reply = await portal.PostJson("/Enroll/" + save, Portal.Fields(await portal.Get(screen), values));
+        Assert.Equal("Ok", reply.GetProperty("r").GetString());
+        Assert.Contains("Enrollment Successful", Portal.Audit(user));
+        return await portal.Get(screen);
+    }
+
+    static async Task<string> NewSecret(string action) =>
+        (await new Portal().PostJson("/Enroll/" + action, ("username", "x"))).GetProperty("r").GetString();
+
+    static async Task<(Portal Portal, Portal.Page Screen)> Identify(string user)
+    {
+        var portal = await Portal.Open();
+        return (portal, await portal.Post("/Account/Index", ("Username", user)));
+    }
+
+    static async Task<Portal.Page> Verify(Portal portal, Portal.Page screen, string action, string code) =>
+        await portal.Post("/Account/" + action, Portal.Fields(screen, ("PIN", code)));
+
+    [Fact]
+    public async Task GoogleAuthenticatorEnrolThenVerify()
+    {
+        var user = Portal.NewUser(8, enrolled: false);
+        var secret = await NewSecret("GenerateRandom");
+        var enrolled = await Enroll(user, 8, "GooglePost", ("Password", secret));
+        Assert.Contains($"value=\"{secret}\"", enrolled.Body);
+        Assert.DoesNotContain(secret, System.Text.Encoding.UTF8.GetString((byte[])Portal.Scalar("SELECT GoogleTFSecretKey FROM PR_Users WHERE UserID = @p0", user)));
+
+        var (portal, screen) = await Identify(user);
+        var code = new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp();
+        var page = await Verify(portal, screen, "LoginGoogle", ((int.Parse(code) + 500000) % 1000000).ToString("D6"));
+        Assert.Contains("Incorrect Google Authenticator code", page.Body);
+        Assert.Equal("Verification Failed", Portal.Audit(user).Last());
+        Assert.Equal("/Account/Reset", (await Verify(portal, screen, "LoginGoogle", code)).Path);
+    }
+
+    static (string, object)[] OtpSettings(string secret, string type, int counter, int digits) =>
+        [("Password", secret), ("OTPType", type), ("TOTPTimeStep", 30), ("TOTPClockDrift", 1), ("HOTPUserCounter", counter), ("HOTPOTPDigits", digits)];
+
+    [Fact]
+    public async Task TotpEnrolThenVerify()
+    {
+        var user = Portal.NewUser(1, enrolled: false);
+        var secret = await NewSecret("GenerateRandomForOTP");
+        Assert.Contains($"value=\"{secret}\"", (await Enroll(user, 1, "OtpPost", OtpSettings(secret, "TOTP", 0, 6))).Body);
+        var (portal, screen) = await Identify(user);
+        Assert.Equal("/Account/Reset", (await Verify(portal, screen, "LoginOtp", new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp())).Path);
+    }
+
+    [Fact]
+    public async Task HotpCodeForTheCounterPassesOnceAndTheCounterMovesOn()
+    {
+        var user = Portal.NewUser(1, enrolled: false);
+        var secret = await NewSecret("GenerateRandomForOTP");
+        await Enroll(user, 1, "OtpPost", OtpSettings(secret, "HOTP", 5, 8));
+        var code = new Hotp(Base32Encoding.ToBytes(secret), hotpSize: 8).ComputeHOTP(5);
+        var (portal, screen) = await Identify(user);
+        Assert.Equal("/Account/Reset", (await Verify(portal, screen, "LoginOtp", code)).Path);
+        Assert.Contains("Incorrect One-Time Password", (await Verify(portal, screen, "LoginOtp", code)).Body);
+        Assert.Equal(6L, Convert.ToInt64(Portal.Scalar("SELECT HOTPUserCounter FROM PR_Users WHERE UserID = @p0", user)));
+    }
+
+    [Fact]
+    public async Task PinNumberEnrolThenVerify()
+    {
+        var user = Portal.NewUser(9, enrolled: false);
+        Assert.Contains("value=\"4321\"", (await Enroll(user, 9, "StandardPost", ("Password", "4321"))).Body);
+        var (portal, screen) = await Identify(user);
+        Assert.Contains("Incorrect PIN Number", (await Verify(portal, screen, "LoginPINNumberPost", "1234")).Body);
+        Assert.Equal("/Account/Reset", (await Verify(portal, screen, "LoginPINNumberPost", "4321")).Path);
+    }
+
+    static async Task<(Portal Portal, Portal.Page Screen)> QuestionsUser()
+    {
+        var user = Portal.NewUser(10, enrolled: false);
+        await Enroll(user, 10, "QuestionAnswersPost", ("Question1ID", 2), ("Question2ID", 3), ("Question3ID", 1), ("Answer1", "Paris & Co"), ("Answer2", "Volvo"), ("Answer3", "Rex"));
+        return await Identify(user);
+    }
+
+    static async Task<System.Text.Json.JsonElement> Answer(Portal portal, Portal.Page screen, string third) =>
+        await portal.PostJson("/Account/LoginQuestionAnswers", Portal.Fields(screen, ("Answer1", "Paris & Co"), ("Answer2", "Volvo"), ("Answer3", third)));
+
+    [Fact]
+    public async Task SecurityQuestionsEnrolThenVerify()
+    {
+        var (portal, screen) = await QuestionsUser();
+        Assert.Matches("In which city were you born\\?(.|\\n)*make of your first car\\?(.|\\n)*name of your first pet\\?", screen.Body);
+        var reply = await Answer(portal, screen, "Felix");
+        Assert.False(reply.GetProperty("Success").GetBoolean());
+        Assert.Contains("incorrect", reply.GetProperty("Message").GetString());
+        Assert.True((await Answer(portal, screen, "Rex")).GetProperty("Success").GetBoolean());
+        Assert.Equal("Reset your password", Regex.Match((await portal.Get("/Account/Reset")).Body, "<h2>(.*)</h2>").Groups[1].Value);
+    }
+
+    [Fact]
+    public async Task WrongAnswersPastBruteForceAttemptsLockTheSession()
+    {
+        var (portal, screen) = await QuestionsUser();
+        for (var attempt = 1; attempt <= 5; attempt++)
+            Assert.Equal("One or more answers are incorrect", (await Answer(portal, screen, "Felix")).GetProperty("Message").GetString());
+        Assert.Equal("Lock", (await Answer(portal, screen, "Felix")).GetProperty("Message").GetString());
+    }
+
+    /// <summary>Sends a temporary PIN from the verification screen and reads it from the mail to the enrolled address.</summary>
+    static async Task<(string Token, string Pin)> SendPin(Portal portal, Portal.Page screen, string address)
+    {
+        var sent = await portal.PostJson("/Account/InitiateEmailPinCode", Portal.Fields(screen));
+        Assert.True(sent.GetProperty("Success").GetBoolean());
+        var mail = new DirectoryInfo(Portal.MailFolder).GetFiles("*.eml").OrderBy(f => f.LastWriteTimeUtc)
+            .Select(f => File.ReadAllText(f.FullName)).Last(text => text.Contains(address));
+        return (sent.GetProperty("Message").GetString(), Regex.Match(mail, "PIN Code is (\\d+)").Groups[1].Value);
+    }
+
+    static async Task<bool> LoginPin(Portal portal, Portal.Page screen, string token, string pin) =>
+        (await portal.PostJson("/Account/LoginTempPincode", Portal.Fields(screen, ("setPin", token), ("PinNumber", pin)))).GetProperty("Success").GetBoolean();
+
+    static async Task<(Portal Portal, Portal.Page Screen, string Address)> TempPinUser()
+    {
+        var user = Portal.NewUser(7, enrolled: false);
+        var address = user.Split('\\')[1] + "@mail.example";
+        Assert.Contains($"value=\"{address}\"", (await Enroll(user, 7, "TempPinCodePost", ("SetUsername", address))).Body);
+        var (portal, screen) = await Identify(user);
+        Assert.Contains(address, screen.Body);
+        return (portal, screen, address);
+    }
+
+    [Fact]
+    public async Task EmailedTemporaryPinEnrolThenVerify()
+    {
+        var (portal, screen, address) = await TempPinUser();
+        var (token, pin) = await SendPin(portal, screen, address);
+        Assert.Equal(6, pin.Length);
+        Assert.False(await LoginPin(portal, screen, token, pin == "000000" ? "111111" : "000000"));
+        Assert.True(await LoginPin(portal, screen, token, pin));
+    }
+
+    [Fact]
+    public async Task AClearedTemporaryPinNoLongerVerifies()
+    {
+        var (portal, screen, address) = await TempPinUser();
+        var (token, pin) = await SendPin(portal, screen, address);
+        await portal.Post("/Account/ClearTempPinCode");
+        Assert.False(await LoginPin(portal, screen, token, pin));
+    }
+}
