@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Data.Common;
-using System.IO;
 using System.Linq;
 using System.Net.Configuration;
 using System.Net.Mail;
@@ -240,12 +239,14 @@ namespace PasswordReset.Models
             return string.Concat(data.Select(b => b.ToString("x2")));
         }
 
-        /// <summary>The value after "SID¿" of an encrypted column.</summary>
-        private static string SecretOf(byte[] column)
+        /// <summary>The value after "SID¿" of a decrypted column.</summary>
+        private static string ValueAfterSID(string decrypted)
         {
-            var parts = Decrypt(column).Split('¿');
+            var parts = decrypted.Split('¿');
             return parts.Length > 1 ? parts[1] : "";
         }
+
+        private static string SecretOf(byte[] column) { return ValueAfterSID(Decrypt(column)); }
 
         public string GetOTPSecretKeyDecrypted(string hex) { return Decrypt(hex); }
 
@@ -253,11 +254,7 @@ namespace PasswordReset.Models
 
         public string GetTempEmailAddressDecrypted(string hex) { return Decrypt(hex); }
 
-        public string GetGoogleSecretKeyDecrypted(string hex)
-        {
-            var parts = Decrypt(hex).Split('¿');
-            return parts.Length > 1 ? parts[1] : "";
-        }
+        public string GetGoogleSecretKeyDecrypted(string hex) { return ValueAfterSID(Decrypt(hex)); }
 
         public string GetSecretKey(string userId) { return Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20)); }
 
