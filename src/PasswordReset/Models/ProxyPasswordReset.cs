@@ -163,7 +163,13 @@ namespace PasswordReset.Models
         /// <summary>Stores a provider user name in one of the columns RADIUSUserName, SecurIDUserID, AuthAnvilUsername, DuoUserName, SafeNetUserName.</summary>
         public bool UpdateEnrollmentStatus(string userId, string value, string column)
         {
-            return Execute("UPDATE PR_Users SET " + column + " = @p0, Enrolled = 1 WHERE UserID = @p1", value ?? "", userId) > 0;
+            return Enroll(userId, column, value ?? "");
+        }
+
+        /// <summary>Stores a value in one column of the user's row and marks the user enrolled.</summary>
+        private static bool Enroll(string userId, string column, object value)
+        {
+            return Execute("UPDATE PR_Users SET " + column + " = @p0, Enrolled = 1 WHERE UserID = @p1", value, userId) > 0;
         }
 
         public bool UpdateEnrollmentStatusOTP(ResetModel model)
@@ -180,7 +186,7 @@ namespace PasswordReset.Models
 
         private bool UpdateSecret(string userId, string column, string sid, string value)
         {
-            return Execute("UPDATE PR_Users SET " + column + " = @p0, Enrolled = 1 WHERE UserID = @p1", Encrypt(sid + "¿" + value), userId) > 0;
+            return Enroll(userId, column, Encrypt(sid + "¿" + value));
         }
 
         /// <summary>Stores the three questions and their answers (URL-encoded, encrypted).</summary>
@@ -270,9 +276,9 @@ namespace PasswordReset.Models
             return new JsonResponse { Success = false, ReturnFlag = "F", Message = ex.Message };
         }
 
-        private static EnrollmentModel User(string userId)
+        private EnrollmentModel User(string userId)
         {
-            var users = Query<EnrollmentModel>("SELECT * FROM PR_Users WHERE UserID = @p0", userId);
+            var users = CheckEnrollmentByUserID(userId);
             if (users.Count == 0) throw new InvalidOperationException("User " + userId + " not found");
             return users[0];
         }
