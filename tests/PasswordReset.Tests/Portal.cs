@@ -1,4 +1,6 @@
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -21,6 +23,7 @@ public sealed class Portal
     static readonly XDocument WebConfig = XDocument.Load(Path.Combine(Root, "src", "PasswordReset", "Web.config"));
     static readonly string ConnectionString = WebConfig.Descendants("connectionStrings").Elements("add").First().Attribute("connectionString").Value;
     public static readonly string MailFolder = WebConfig.Descendants("specifiedPickupDirectory").First().Attribute("pickupDirectoryLocation").Value;
+    static readonly string SecretKey = WebConfig.Descendants("appSettings").Elements("add").First(e => e.Attribute("key").Value == "SecretEncryptionKey").Attribute("value").Value;
     static readonly string DirectoryFile = Path.Combine(Root, ".run", "directory.json");
 
     readonly HttpClient client = new(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(Address) };
@@ -82,6 +85,20 @@ public sealed class Portal
             user, user.Split('\\')[1] + "@corp.example", enrolled, "S-1-5-21-" + Random.Shared.Next(), method == 0 ? null : method);
         return user;
     }
+
+    /// <summary>A secret column as the portal writes it: "SID¿value" in AES with the SHA-256 of Web.config's SecretEncryptionKey, the IV first.</summary>
+    public static byte[] Encrypted(string value)
+    {
+        using var aes = Aes.Create();
+        aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(SecretKey));
+        var plain = Encoding.UTF8.GetBytes("S-1-5-21¿" + value);
+        return [.. aes.IV, .. aes.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length)];
+    }
+
+    /// <summary>Enrols the user by writing these columns of the user's row: saving an enrolment takes the directory sign-in, which stops at the licence check here.</summary>
+    public static void Enrolled(string user, params (string Column, object Value)[] columns) =>
+        Execute("UPDATE PR_Users SET " + string.Concat(columns.Select((c, i) => c.Column + " = @p" + (i + 1) + ", ")) + "Enrolled = 1 WHERE UserID = @p0",
+            [user, .. columns.Select(c => c.Value)]);
 
     /// <summary>The activities of the audit rows of that user, oldest first.</summary>
     public static List<string> Audit(string user)

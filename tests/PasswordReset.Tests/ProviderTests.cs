@@ -7,38 +7,27 @@ public class ProviderTests
 {
     static string Escape(string user) => Uri.EscapeDataString(user);
 
-    /// <summary>Enrols a provider user name through the method's enrolment screen.</summary>
-    static async Task Enroll(string user, int method, string screen, string column, string providerName)
-    {
-        var portal = new Portal();
-        Portal.Execute("UPDATE PR_Users SET " + column + " = 'previous-name' WHERE UserID = @p0", user);
-        var page = await portal.Get($"/Enroll/RedirectByVerificationMethod?verificationMethod={method}&Username={Escape(user)}");
-        Assert.Contains("value=\"previous-name\"", page.Body);
-        var reply = await portal.PostJson($"/Enroll/{screen}Post", ("Username", user), ("FirstName", "Test"), ("Surname", "User"), ("SetUsername", providerName));
-        Assert.Equal("Ok", reply.GetProperty("r").GetString());
-        Assert.Equal(providerName, Portal.Scalar("SELECT " + column + " FROM PR_Users WHERE UserID = @p0 AND Enrolled = 1", user));
-        Assert.Contains("Enrollment Successful", Portal.Audit(user));
-    }
-
     /// <summary>A user enrolled with that method, whose provider account (name and code 246810) is in the directory, at the verification screen.</summary>
-    static async Task<(string User, Portal Portal, Portal.Page Screen)> Verifying(int method, string screen, string column, string provider)
+    static async Task<(string User, Portal Portal, Portal.Page Screen)> Verifying(int method, string column, string provider)
     {
         var user = Portal.NewUser(method, enrolled: false);
         var name = "p" + Guid.NewGuid().ToString("N")[..8];
         Portal.DirectoryUser(user, new { Password = "Pass-1", Providers = new Dictionary<string, object> { [provider] = new { UserName = name, Code = "246810" } } });
-        await Enroll(user, method, screen, column, name);
+        Portal.Enrolled(user, (column, name));
         var portal = await Portal.Open();
         return (user, portal, await portal.Post("/Account/Index", ("Username", user)));
     }
 
     [Theory]
-    [InlineData(2, "Radius", "RADIUSUserName", "RADIUS", "LoginRadius")]
-    [InlineData(3, "SecurID", "SecurIDUserID", "SecurID", "LoginSecurID")]
-    [InlineData(4, "AuthAnvil", "AuthAnvilUsername", "AuthAnvil", "LoginAuthAnvil")]
-    [InlineData(6, "SafeNet", "SafeNetUserName", "SafeNet", "LoginSafeNet")]
-    public async Task EnrolThenVerifyWithTheProvidersCode(int method, string screen, string column, string provider, string login)
+    [InlineData(2, "RADIUSUserName", "RADIUS", "LoginRadius")]
+    [InlineData(3, "SecurIDUserID", "SecurID", "LoginSecurID")]
+    [InlineData(4, "AuthAnvilUsername", "AuthAnvil", "LoginAuthAnvil")]
+    [InlineData(6, "SafeNetUserName", "SafeNet", "LoginSafeNet")]
+    public async Task TheEnrolmentScreenShowsTheProviderNameAndItsCodeOpensReset(int method, string column, string provider, string login)
     {
-        var (user, portal, page) = await Verifying(method, screen, column, provider);
+        var (user, portal, page) = await Verifying(method, column, provider);
+        var enrolment = await new Portal().Get($"/Enroll/RedirectByVerificationMethod?verificationMethod={method}&Username={Escape(user)}");
+        Assert.Contains($"value=\"{Portal.Scalar("SELECT " + column + " FROM PR_Users WHERE UserID = @p0", user)}\"", enrolment.Body);
         Assert.Contains($"action=\"/Account/{login}\"", page.Body);
         page = await portal.Post("/Account/" + login, Portal.Fields(page, ("PIN", "246810")));
         Assert.Equal("/Account/Reset", page.Path);
@@ -48,7 +37,7 @@ public class ProviderTests
     [Fact]
     public async Task AWrongCodeIsRefusedWithTheReason()
     {
-        var (user, portal, page) = await Verifying(2, "Radius", "RADIUSUserName", "RADIUS");
+        var (user, portal, page) = await Verifying(2, "RADIUSUserName", "RADIUS");
         page = await portal.Post("/Account/LoginRadius", Portal.Fields(page, ("PIN", "000000")));
         Assert.Equal("/Account/LoginRadius", page.Path);
         Assert.Contains("Incorrect passcode", page.Body);
@@ -56,9 +45,20 @@ public class ProviderTests
     }
 
     [Fact]
+    public async Task AnotherProviderNameAndItsCodeDoNotVerifyTheUser()
+    {
+        var (user, portal, page) = await Verifying(2, "RADIUSUserName", "RADIUS");
+        var other = "o" + Guid.NewGuid().ToString("N")[..8];
+        Portal.DirectoryUser("CORP\\" + other, new { Password = "Pass-1", Providers = new Dictionary<string, object> { ["RADIUS"] = new { UserName = other, Code = "975310" } } });
+        page = await portal.Post("/Account/LoginRadius", [.. Portal.Fields(page).Where(f => f.Item1 != "RADIUSUserName"), ("RADIUSUserName", other), ("PIN", "975310")]);
+        Assert.Equal("/Account/LoginRadius", page.Path);
+        Assert.Equal("Verification Failed", Portal.Audit(user).Last());
+    }
+
+    [Fact]
     public async Task ABackEndThatFailsEndsOnGenericErrorWithADebugRow()
     {
-        var (user, portal, page) = await Verifying(2, "Radius", "RADIUSUserName", "RADIUS");
+        var (user, portal, page) = await Verifying(2, "RADIUSUserName", "RADIUS");
         var directory = Path.Combine(Portal.Root, ".run", "directory.json");
         var saved = File.ReadAllText(directory);
         var debugRows = Convert.ToInt64(Portal.Scalar("SELECT COUNT(*) FROM DebugInfo"));
@@ -81,7 +81,7 @@ public class ProviderTests
             DuoDevices = new[] { new { Name = "approving-phone", Approves = true }, new { Name = "denying-phone", Approves = false } },
             DuoPasscodes = new[] { "135790" },
         });
-        await Enroll(user, 5, "Duo", "DuoUserName", duoName);
+        Portal.Enrolled(user, ("DuoUserName", duoName));
         var portal = await Portal.Open();
         var page = await portal.Post("/Account/Index", ("Username", user));
         Assert.Contains("<option>approving-phone</option>", page.Body);

@@ -7,15 +7,11 @@ namespace PasswordReset.Tests;
 /// <summary>The verification methods whose secret the portal keeps, encrypted: enrolment, then verification.</summary>
 public class SecretTests
 {
-    /// <summary>Saves what the method's enrolment screen posts, with these values, and returns the screen as it then opens.</summary>
-    static async Task<Portal.Page> Enroll(string user, int method, string save, params (string, object)[] values)
+    /// <summary>Enrols the user with these columns and returns the method's enrolment screen as it then opens.</summary>
+    static async Task<Portal.Page> Enroll(string user, int method, params (string, object)[] columns)
     {
-        var portal = new Portal();
-        var screen = $"/Enroll/RedirectByVerificationMethod?verificationMethod={method}&Username={Uri.EscapeDataString(user)}";
-        var reply = await portal.PostJson("/Enroll/" + save, Portal.Fields(await portal.Get(screen), values));
-        Assert.Equal("Ok", reply.GetProperty("r").GetString());
-        Assert.Contains("Enrollment Successful", Portal.Audit(user));
-        return await portal.Get(screen);
+        Portal.Enrolled(user, columns);
+        return await new Portal().Get($"/Enroll/RedirectByVerificationMethod?verificationMethod={method}&Username={Uri.EscapeDataString(user)}");
     }
 
     static async Task<string> NewSecret(string action) =>
@@ -35,9 +31,7 @@ public class SecretTests
     {
         var user = Portal.NewUser(8, enrolled: false);
         var secret = await NewSecret("GenerateRandom");
-        var enrolled = await Enroll(user, 8, "GooglePost", ("Password", secret));
-        Assert.Contains($"value=\"{secret}\"", enrolled.Body);
-        Assert.DoesNotContain(secret, System.Text.Encoding.UTF8.GetString((byte[])Portal.Scalar("SELECT GoogleTFSecretKey FROM PR_Users WHERE UserID = @p0", user)));
+        Assert.Contains($"value=\"{secret}\"", (await Enroll(user, 8, ("GoogleTFSecretKey", Portal.Encrypted(secret)))).Body);
 
         var (portal, screen) = await Identify(user);
         var code = new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp();
@@ -48,14 +42,14 @@ public class SecretTests
     }
 
     static (string, object)[] OtpSettings(string secret, string type, int counter, int digits) =>
-        [("Password", secret), ("OTPType", type), ("TOTPTimeStep", 30), ("TOTPClockDrift", 1), ("HOTPUserCounter", counter), ("HOTPOTPDigits", digits)];
+        [("OTPSecretKey", Portal.Encrypted(secret)), ("OTPType", type), ("TOTPTimeStep", 30), ("TOTPClockDrift", 1), ("HOTPUserCounter", counter), ("HOTPOTPDigits", digits)];
 
     [Fact]
     public async Task TotpEnrolThenVerify()
     {
         var user = Portal.NewUser(1, enrolled: false);
         var secret = await NewSecret("GenerateRandomForOTP");
-        Assert.Contains($"value=\"{secret}\"", (await Enroll(user, 1, "OtpPost", OtpSettings(secret, "TOTP", 0, 6))).Body);
+        Assert.Contains($"value=\"{secret}\"", (await Enroll(user, 1, OtpSettings(secret, "TOTP", 0, 6))).Body);
         var (portal, screen) = await Identify(user);
         Assert.Equal("/Account/Reset", (await Verify(portal, screen, "LoginOtp", new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp())).Path);
     }
@@ -65,7 +59,7 @@ public class SecretTests
     {
         var user = Portal.NewUser(1, enrolled: false);
         var secret = await NewSecret("GenerateRandomForOTP");
-        await Enroll(user, 1, "OtpPost", OtpSettings(secret, "HOTP", 5, 8));
+        await Enroll(user, 1, OtpSettings(secret, "HOTP", 5, 8));
         var code = new Hotp(Base32Encoding.ToBytes(secret), hotpSize: 8).ComputeHOTP(5);
         var (portal, screen) = await Identify(user);
         Assert.Equal("/Account/Reset", (await Verify(portal, screen, "LoginOtp", code)).Path);
@@ -77,7 +71,7 @@ public class SecretTests
     public async Task PinNumberEnrolThenVerify()
     {
         var user = Portal.NewUser(9, enrolled: false);
-        Assert.Contains("value=\"4321\"", (await Enroll(user, 9, "StandardPost", ("Password", "4321"))).Body);
+        Assert.Contains("value=\"4321\"", (await Enroll(user, 9, ("PINNumber", Portal.Encrypted("4321")))).Body);
         var (portal, screen) = await Identify(user);
         Assert.Contains("Incorrect PIN Number", (await Verify(portal, screen, "LoginPINNumberPost", "1234")).Body);
         Assert.Equal("/Account/Reset", (await Verify(portal, screen, "LoginPINNumberPost", "4321")).Path);
@@ -86,7 +80,8 @@ public class SecretTests
     static async Task<(Portal Portal, Portal.Page Screen)> QuestionsUser()
     {
         var user = Portal.NewUser(10, enrolled: false);
-        await Enroll(user, 10, "QuestionAnswersPost", ("Question1ID", 2), ("Question2ID", 3), ("Question3ID", 1), ("Answer1", "Paris & Co"), ("Answer2", "Volvo"), ("Answer3", "Rex"));
+        await Enroll(user, 10, ("Question1ID", 2), ("Question2ID", 3), ("Question3ID", 1),
+            ("Answer1", Portal.Encrypted(System.Net.WebUtility.UrlEncode("Paris & Co"))), ("Answer2", Portal.Encrypted("Volvo")), ("Answer3", Portal.Encrypted("Rex")));
         return await Identify(user);
     }
 
@@ -131,7 +126,7 @@ public class SecretTests
     {
         var user = Portal.NewUser(7, enrolled: false);
         var address = user.Split('\\')[1] + "@mail.example";
-        Assert.Contains($"value=\"{address}\"", (await Enroll(user, 7, "TempPinCodePost", ("SetUsername", address))).Body);
+        Assert.Contains($"value=\"{address}\"", (await Enroll(user, 7, ("TempPinCodeEmailAddress", Portal.Encrypted(address)))).Body);
         var (portal, screen) = await Identify(user);
         Assert.Contains(address, screen.Body);
         return (portal, screen, address);
@@ -154,5 +149,15 @@ public class SecretTests
         var (token, pin) = await SendPin(portal, screen, address);
         await portal.Post("/Account/ClearTempPinCode");
         Assert.False(await LoginPin(portal, screen, token, pin));
+    }
+
+    [Fact]
+    public async Task APinSentToOneUserDoesNotVerifyAnother()
+    {
+        var (portal, screen, address) = await TempPinUser();
+        var other = Portal.NewUser(7);
+        var (token, pin) = await SendPin(portal, screen, address);
+        var reply = await portal.PostJson("/Account/LoginTempPincode", [.. Portal.Fields(screen).Where(f => f.Item1 != "Username"), ("Username", other), ("setPin", token), ("PinNumber", pin)]);
+        Assert.False(reply.GetProperty("Success").GetBoolean());
     }
 }

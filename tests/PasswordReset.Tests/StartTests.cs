@@ -42,7 +42,11 @@ public class StartTests
         Assert.Contains("Username not found", page.Body);
         Assert.Equal(["Identification Failed"], Portal.Audit(user));
         for (var attempt = 2; attempt <= 5; attempt++)
+        {
+            await portal.Get("/Account/Index");
+            await portal.Get("/Enroll/Index");
             Assert.Contains("Username not found", (await portal.Post("/Account/Index", ("Username", user))).Body);
+        }
         Assert.Equal("/Error/SessionLockedOut", (await portal.Post("/Account/Index", ("Username", user))).Path);
     }
 
@@ -82,6 +86,21 @@ public class StartTests
         Assert.Contains("<option value=\"CORP\"", page.Body);
         page = await portal.Post("/Enroll/Index", ("Username", "someone"), ("Password", "secret"), ("DomainName", "CORP"));
         Assert.Contains("Enrollment is not available", page.Body);
+    }
+
+    [Fact]
+    public async Task EnrolmentSavesWithoutTheDirectorySignInAreRefused()
+    {
+        var user = Portal.NewUser(2, enrolled: false);
+        var portal = new Portal();
+        foreach (var save in new[] { "RadiusPost", "SecurIDPost", "AuthAnvilPost", "DuoPost", "SafeNetPost", "StandardPost", "GooglePost", "OtpPost", "TempPinCodePost", "QuestionAnswersPost" })
+        {
+            var reply = await portal.PostJson("/Enroll/" + save, ("Username", user), ("SID", "S-1-5-21-1"), ("SetUsername", "someone"), ("Password", "1234"),
+                ("Question1ID", 1), ("Question2ID", 2), ("Question3ID", 3), ("Answer1", "a"), ("Answer2", "b"), ("Answer3", "c"));
+            Assert.Equal("Err", reply.GetProperty("r").GetString());
+        }
+        Assert.Equal(0, Convert.ToInt32(Portal.Scalar("SELECT Enrolled FROM PR_Users WHERE UserID = @p0", user)));
+        Assert.Empty(Portal.Audit(user));
     }
 
     [Fact]

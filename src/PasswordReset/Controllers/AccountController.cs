@@ -42,8 +42,8 @@ namespace PasswordReset.Controllers
                     Session["ShowExitButton"] = false;
                 }
 
-                // Set Invalid Login Counter to 0
-                Session["LockOutCount"] = 0;
+                // Set Invalid Login Counter to 0 for a new session; a reload keeps the count
+                Session["LockOutCount"] = Session["LockOutCount"] ?? 0;
 
                 // Get Settings Data from the Dabatase
                 sqlstring.AppendFormat("Select * from PR_SystemSettings");
@@ -319,6 +319,7 @@ namespace PasswordReset.Controllers
 
                         AddAuditRecordWrongUserNamePwd(model.Username);
                         ViewBag.ErrorMessage = "Username not found";
+                        return View(model);
                     }
                 }
 
@@ -808,7 +809,7 @@ namespace PasswordReset.Controllers
 
             try
             {
-                var resetSuccess = pObject.UnlockUserAccount(model.Username);
+                var resetSuccess = IsVerified(model.Username) && pObject.UnlockUserAccount(model.Username);
                 if (resetSuccess)
                 {
                     var text = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ") successfully unlocked their Active Directory Account.";
@@ -847,6 +848,13 @@ namespace PasswordReset.Controllers
         public ActionResult ResetPassword(ResetModel model)
         {
             var response = new JsonResponse();
+
+            if (!IsVerified(model.Username))
+            {
+                response.Success = false;
+                response.Message = "Access Denied";
+                return Json(response);
+            }
 
             if (Session["PwnedCheck"] != null)
             {
@@ -944,6 +952,12 @@ namespace PasswordReset.Controllers
             return Json(response);
         }
 
+        /// <summary>Whether this session verified that user with the user's verification method</summary>
+        private bool IsVerified(string username)
+        {
+            return username != null && username == Session["VerifiedUsername"] as string;
+        }
+
         public bool QueryBadPassword(string Password)
         {
             var sqlstring = new StringBuilder();
@@ -1034,6 +1048,7 @@ namespace PasswordReset.Controllers
                 sqlstring.Clear();               
                 auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  successfully verified their account using the Verification Method of Email Temporary PIN Code.";
                 pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Successful", model.Username.ToLower(), model.FirstName, model.Surname);                
+                Session["VerifiedUsername"] = model.Username;
             }
             else
             {
@@ -1104,6 +1119,7 @@ namespace PasswordReset.Controllers
                 auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  successfully verified their account using the Verification Method of PIN Number.";
                 
                 pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Successful", model.Username.ToLower(), model.FirstName, model.Surname);                
+                Session["VerifiedUsername"] = model.Username;
                 TempData["model"] = model;
                 return RedirectToAction("Reset");
             }
@@ -1140,7 +1156,7 @@ namespace PasswordReset.Controllers
             model.Username = model.Username;
             model.Password = model.PIN;
             model.VerificationMethod = model.VerificationMethod;
-            model.AuthAnvilUsername = model.AuthAnvilUsername;
+            model.AuthAnvilUsername = pObject.GetUserAccountInfo(model.Username).Select(u => u.AuthAnvilUsername).FirstOrDefault();
 
             var aajsonResult = pObject.AuthAnvil(model.AuthAnvilUsername, model.PIN, model.VerificationMethod);
             if (aajsonResult.Success == true)
@@ -1148,6 +1164,7 @@ namespace PasswordReset.Controllers
                 sqlstring.Clear();
                 auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  successfully verified their account using the Verification Method of AuthAnvil Authentication.";
                 pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Successful", model.Username.ToLower(), model.FirstName, model.Surname);
+                Session["VerifiedUsername"] = model.Username;
                 TempData["model"] = model;
                 return RedirectToAction("Reset");
             }
@@ -1188,6 +1205,7 @@ namespace PasswordReset.Controllers
                 sqlstring.Clear();
                 auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  successfully verified their account using the Verification Method of Google Authenticator Secret Key.";
                 pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Successful", model.Username.ToLower(), model.FirstName, model.Surname);
+                Session["VerifiedUsername"] = model.Username;
                 TempData["model"] = model;
                 return RedirectToAction("Reset");
             }
@@ -1283,6 +1301,7 @@ namespace PasswordReset.Controllers
                     sqlstring.Clear();
                     auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  successfully verified their account using the Verification Method of Duo Push Authentication.";
                     pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Successful", model.Username.ToLower(), model.FirstName, model.Surname);
+                    Session["VerifiedUsername"] = model.Username;
                 }
                 else
                 {
@@ -1336,6 +1355,7 @@ namespace PasswordReset.Controllers
                     sqlstring.Clear();
                     auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  successfully verified their account using the Verification Method of Duo Phone Call Authentication.";
                     pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Successful", model.Username.ToLower(), model.FirstName, model.Surname);
+                    Session["VerifiedUsername"] = model.Username;
                 }
                 else
                 {
@@ -1387,6 +1407,7 @@ namespace PasswordReset.Controllers
                     sqlstring.Clear();
                     auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  successfully verified their account using the Verification Method of Duo SMS Authentication.";
                     pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Successful", model.Username.ToLower(), model.FirstName, model.Surname);
+                    Session["VerifiedUsername"] = model.Username;
                 }
                 else
                 {
@@ -1511,6 +1532,7 @@ namespace PasswordReset.Controllers
                     sqlstring.Clear();
                     auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  successfully verified their account using the Verification Method of Duo Passcode Authentication.";
                     pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Successful", model.Username.ToLower(), model.FirstName, model.Surname);
+                    Session["VerifiedUsername"] = model.Username;
                 }
                 else
                 {
@@ -1558,7 +1580,7 @@ namespace PasswordReset.Controllers
             model.Username = model.Username;
             model.Password = model.PIN;
             model.VerificationMethod = model.VerificationMethod;
-            model.RADIUSUserName = model.RADIUSUserName;
+            model.SafeNetUserName = pObject.GetUserAccountInfo(model.Username).Select(u => u.SafeNetUserName).FirstOrDefault();
 
             var sajsonResult = pObject.LoginSafeNet(model.SafeNetUserName, model.PIN, model.VerificationMethod);
             if (sajsonResult.Success == true)
@@ -1566,6 +1588,7 @@ namespace PasswordReset.Controllers
                 sqlstring.Clear();
                 auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  successfully verified their account using the Verification Method of Safenet Authentication.";
                 pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Successful", model.Username.ToLower(), model.FirstName, model.Surname);
+                Session["VerifiedUsername"] = model.Username;
                 TempData["model"] = model;
                 return RedirectToAction("Reset");
             }
@@ -1617,6 +1640,7 @@ namespace PasswordReset.Controllers
                 sqlstring.Clear();
                 auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  successfully verified their account using the Verification Method of One-Time Passwords (TOTP or HOTP).";
                 pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Successful", model.Username.ToLower(), model.FirstName, model.Surname);
+                Session["VerifiedUsername"] = model.Username;
                 TempData["model"] = model;
                 return RedirectToAction("Reset");
             }
@@ -1657,13 +1681,14 @@ namespace PasswordReset.Controllers
             model.Username = model.Username;
             model.Password = model.PIN;
             model.VerificationMethod = model.VerificationMethod;
-            model.RADIUSUserName = model.RADIUSUserName;
+            model.RADIUSUserName = pObject.GetUserAccountInfo(model.Username).Select(u => u.RADIUSUserName).FirstOrDefault();
             var jsonResult = pObject.LoginRadius(model.RADIUSUserName, model.PIN, model.VerificationMethod);
             if (jsonResult.Success == true)
             {
                 sqlstring.Clear();
                 auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  successfully verified their account using the Verification Method of RADIUS Authentication.";
                 pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Successful", model.Username.ToLower(), model.FirstName, model.Surname);
+                Session["VerifiedUsername"] = model.Username;
                 TempData["model"] = model;
                 return RedirectToAction("Reset");
             }
@@ -1699,13 +1724,14 @@ namespace PasswordReset.Controllers
             model.Username = model.Username;
             model.Password = model.PIN;
             model.VerificationMethod = model.VerificationMethod;
-            model.SecurIDUserID = model.SecurIDUserID; // The SecurID user id is sent instead of model.RADIUSUserName
+            model.SecurIDUserID = pObject.GetUserAccountInfo(model.Username).Select(u => u.SecurIDUserID).FirstOrDefault(); // The SecurID user id is sent instead of model.RADIUSUserName
             var jsonResult = pObject.LoginSecurID(model.SecurIDUserID, model.PIN, model.VerificationMethod);
             if (jsonResult.Success == true)
             {
                 sqlstring.Clear();
                 auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  successfully verified their account using the Verification Method of RSA SecurID Authentication.";                
                 pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Successful", model.Username.ToLower(), model.FirstName, model.Surname);
+                Session["VerifiedUsername"] = model.Username;
                 TempData["model"] = model;
                 return RedirectToAction("Reset");
             }
@@ -1754,6 +1780,7 @@ namespace PasswordReset.Controllers
                 sqlstring.Clear();
                 auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ") successfully verified their account using the Verification Method of Questions and Answers Authentication.";
                 pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Successful", model.Username.ToLower(), model.FirstName, model.Surname);
+                Session["VerifiedUsername"] = model.Username;
                 TempData["model"] = model;
             }
             else

@@ -27,7 +27,7 @@ namespace PasswordReset.Controllers
         {
             var model = new ResetModel();
             var strBuilder = new StringBuilder();
-            Session["LockOutCount"] = 0;
+            Session["LockOutCount"] = Session["LockOutCount"] ?? 0;
 
             if (Request.QueryString["ShowExitButton"] != null)
             {
@@ -211,6 +211,7 @@ namespace PasswordReset.Controllers
                                 if (pObject.IsAuthenticated(Url.Encode(model.Username), Url.Encode(model.Password), domainControllerFQDN))
                                 {
                                     Session["LockOutCount"] = 0;
+                                    Session["SignedInUsername"] = model.Username;
                                     var VerificationMethod = pObject.QueryVerificationPolicyForUser(Url.Encode(model.Username));
                                     if (VerificationMethod == 0)
                                     {
@@ -297,6 +298,7 @@ namespace PasswordReset.Controllers
                                 if (pObject.IsAuthenticated(Url.Encode(model.Username), Url.Encode(model.Password), domainControllerFQDN))
                                 {
                                     Session["LockOutCount"] = 0;
+                                    Session["SignedInUsername"] = model.Username;
                                     var VerificationMethod = pObject.QueryVerificationPolicyForUser(model.Username);
                                     if (VerificationMethod == 0)
                                     {
@@ -358,6 +360,7 @@ namespace PasswordReset.Controllers
                                     if (pObject.IsAuthenticated(Url.Encode(model.Username), Url.Encode(model.Password), domainControllerFQDN))
                                     {
                                         Session["LockOutCount"] = 0;
+                                        Session["SignedInUsername"] = model.Username;
                                         var VerificationMethod = pObject.QueryVerificationPolicyForUser(model.Username);
                                         if (VerificationMethod == 0)
                                         {
@@ -709,7 +712,7 @@ namespace PasswordReset.Controllers
         [HttpPost]
         public ActionResult StandardPost(ResetModel model)
         {
-            if (pObject.UpdateEnrollmentStandardPIN(model.Username, model.Password, model.SID))
+            if (IsSignedIn(model.Username) && pObject.UpdateEnrollmentStandardPIN(model.Username, model.Password, model.SID))
             {
                 AddAuditRecordEnrollmentSuccessfull(model.Username, "PIN Number", model.FirstName, model.Surname);
                 return Json(new { r = "Ok" });
@@ -729,7 +732,7 @@ namespace PasswordReset.Controllers
         [HttpPost]
         public ActionResult SecurIDPost(ResetModel model)
         {
-            if (pObject.UpdateEnrollmentStatus(model.Username, model.SetUsername, "SecurIDUserID"))
+            if (IsSignedIn(model.Username) && pObject.UpdateEnrollmentStatus(model.Username, model.SetUsername, "SecurIDUserID"))
             {
                 AddAuditRecordEnrollmentSuccessfull(model.Username, "RSA SecurID Authentication", model.FirstName, model.Surname);
                 return Json(new { r = "Ok" });
@@ -749,7 +752,7 @@ namespace PasswordReset.Controllers
         [HttpPost]
         public ActionResult TempPinCodePost(ResetModel model)
         {
-            if (pObject.UpdateEnrollmentTempPinCode(model))
+            if (IsSignedIn(model.Username) && pObject.UpdateEnrollmentTempPinCode(model))
             {
                 AddAuditRecordEnrollmentSuccessfull(model.Username, "Email Temporary PIN Code", model.FirstName, model.Surname);
                 return Json(new { r = "Ok" });
@@ -769,7 +772,7 @@ namespace PasswordReset.Controllers
         [HttpPost]
         public ActionResult AuthAnvilPost(ResetModel model)
         {
-            if (pObject.UpdateEnrollmentStatus(model.Username, model.SetUsername, "AuthAnvilUsername"))
+            if (IsSignedIn(model.Username) && pObject.UpdateEnrollmentStatus(model.Username, model.SetUsername, "AuthAnvilUsername"))
             {
                 AddAuditRecordEnrollmentSuccessfull(model.Username, "AuthAnvil Authentication", model.FirstName, model.Surname);
                 return Json(new { r = "Ok" });
@@ -790,7 +793,7 @@ namespace PasswordReset.Controllers
         [HttpPost]
         public ActionResult GooglePost(ResetModel model)
         {
-            if (pObject.UpdateEnrollmentGoogle(model.Username, model.Password, model.SID))
+            if (IsSignedIn(model.Username) && pObject.UpdateEnrollmentGoogle(model.Username, model.Password, model.SID))
             {
                 AddAuditRecordEnrollmentSuccessfull(model.Username, "Google Authenticator Secret Key", model.FirstName, model.Surname);
                 return Json(new { r = "Ok" });
@@ -826,7 +829,7 @@ namespace PasswordReset.Controllers
         [HttpPost]
         public ActionResult DuoPost(ResetModel model)
         {
-            if (pObject.UpdateEnrollmentStatus(model.Username, model.SetUsername, "DuoUserName"))
+            if (IsSignedIn(model.Username) && pObject.UpdateEnrollmentStatus(model.Username, model.SetUsername, "DuoUserName"))
             {
                 AddAuditRecordEnrollmentSuccessfull(model.Username, "Duo Authentication", model.FirstName, model.Surname);
                 return Json(new { r = "Ok" });
@@ -847,7 +850,7 @@ namespace PasswordReset.Controllers
         [HttpPost]
         public ActionResult SafeNetPost(ResetModel model)
         {
-            if (pObject.UpdateEnrollmentStatus(model.Username, model.SetUsername, "SafeNetUserName"))
+            if (IsSignedIn(model.Username) && pObject.UpdateEnrollmentStatus(model.Username, model.SetUsername, "SafeNetUserName"))
             {
                 AddAuditRecordEnrollmentSuccessfull(model.Username, "Safenet Authentication", model.FirstName, model.Surname);
                 return Json(new { r = "Ok" });
@@ -868,7 +871,7 @@ namespace PasswordReset.Controllers
         [HttpPost]
         public ActionResult OtpPost(ResetModel model)
         {
-            if (pObject.UpdateEnrollmentStatusOTP(model))
+            if (IsSignedIn(model.Username) && pObject.UpdateEnrollmentStatusOTP(model))
             {
                 AddAuditRecordEnrollmentSuccessfull(model.Username, "One-Time Passwords (TOTP or HOTP)", model.FirstName, model.Surname);
                 return Json(new { r = "Ok" });
@@ -889,7 +892,7 @@ namespace PasswordReset.Controllers
         [HttpPost]
         public ActionResult RadiusPost(ResetModel model)
         {
-            if (pObject.UpdateEnrollmentStatus(model.Username, model.SetUsername, "RADIUSUserName"))
+            if (IsSignedIn(model.Username) && pObject.UpdateEnrollmentStatus(model.Username, model.SetUsername, "RADIUSUserName"))
             {
                 AddAuditRecordEnrollmentSuccessfull(model.Username, "RADIUS Authentication", model.FirstName, model.Surname);
                 return Json(new { r = "Ok" });
@@ -900,6 +903,12 @@ namespace PasswordReset.Controllers
             }
         }
         #endregion
+        /// <summary>Whether this session signed in to the directory as that user</summary>
+        private bool IsSignedIn(string username)
+        {
+            return username != null && username == Session["SignedInUsername"] as string;
+        }
+
         public ActionResult EnrollmentComplete()
         {
             return View();
@@ -933,7 +942,7 @@ namespace PasswordReset.Controllers
 
         public ActionResult QuestionAnswersPost(ResetModel model)
         {
-            if (pObject.UpdateQuestionAnswers(model.Username, model.SID, model.Question1ID, model.Question2ID, model.Question3ID, Url.Encode(model.Answer1), Url.Encode(model.Answer2), Url.Encode(model.Answer3)))
+            if (IsSignedIn(model.Username) && pObject.UpdateQuestionAnswers(model.Username, model.SID, model.Question1ID, model.Question2ID, model.Question3ID, Url.Encode(model.Answer1), Url.Encode(model.Answer2), Url.Encode(model.Answer3)))
             {
                 AddAuditRecordEnrollmentSuccessfull(model.Username, "Question Answers Authentication", model.FirstName, model.Surname);
                 return Json(new { r = "Ok" });

@@ -341,7 +341,7 @@ namespace PasswordReset.Models
 
         /// <summary>
         /// Mails a random PIN of the policy's length to the user's address. The reply's Message is a token holding the
-        /// PIN and its expiry, encrypted; it is kept in Session["TemporaryPinCode"] too.
+        /// PIN, its expiry and the user, encrypted; it is kept in Session["TemporaryPinCode"] too.
         /// </summary>
         public JsonResponse InitiateEmailPinCode(string userId, int method)
         {
@@ -356,7 +356,7 @@ namespace PasswordReset.Models
                     random.GetBytes(bytes);
                     pin = string.Concat(bytes.Select(b => (b % 10).ToString()));
                 }
-                var token = ToHex(Encrypt(pin + "¿" + DateTime.UtcNow.AddMinutes(policy.PinCodeExpiryMinutes).Ticks));
+                var token = ToHex(Encrypt(pin + "¿" + DateTime.UtcNow.AddMinutes(policy.PinCodeExpiryMinutes).Ticks + "¿" + userId));
                 // Mono's SmtpClient takes only the host from <mailSettings>, so the delivery settings are handed on here.
                 var mail = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
                 using (var message = new MailMessage(mail.From, address))
@@ -380,7 +380,7 @@ namespace PasswordReset.Models
                 if (string.IsNullOrEmpty(token) || token != setPin) return Result(false, "The PIN Code has expired, please send a new one");
                 var parts = Decrypt(token).Split('¿');
                 if (DateTime.UtcNow.Ticks > Convert.ToInt64(parts[1])) return Result(false, "The PIN Code has expired, please send a new one");
-                return Result(parts[0] == pin, "Incorrect PIN Code");
+                return Result(parts[0] == pin && parts[2] == userId, "Incorrect PIN Code");
             }
             catch (Exception ex) { return Failure(ex); }
         }
