@@ -5,8 +5,6 @@ namespace PasswordReset.Tests;
 /// <summary>The verification methods held by the providers behind the back-end API: enrolment, then verification.</summary>
 public class ProviderTests
 {
-    static string Escape(string user) => Uri.EscapeDataString(user);
-
     /// <summary>A user enrolled with that method, whose provider account (name and code 246810) is in the directory, at the verification screen.</summary>
     static async Task<(string User, Portal Portal, Portal.Page Screen)> Verifying(int method, string column, string provider)
     {
@@ -23,11 +21,9 @@ public class ProviderTests
     [InlineData(3, "SecurIDUserID", "SecurID", "LoginSecurID")]
     [InlineData(4, "AuthAnvilUsername", "AuthAnvil", "LoginAuthAnvil")]
     [InlineData(6, "SafeNetUserName", "SafeNet", "LoginSafeNet")]
-    public async Task TheEnrolmentScreenShowsTheProviderNameAndItsCodeOpensReset(int method, string column, string provider, string login)
+    public async Task TheCodeOfTheEnrolledProviderNameOpensReset(int method, string column, string provider, string login)
     {
         var (user, portal, page) = await Verifying(method, column, provider);
-        var enrolment = await new Portal().Get($"/Enroll/RedirectByVerificationMethod?verificationMethod={method}&Username={Escape(user)}");
-        Assert.Contains($"value=\"{Portal.Scalar("SELECT " + column + " FROM PR_Users WHERE UserID = @p0", user)}\"", enrolment.Body);
         Assert.Contains($"action=\"/Account/{login}\"", page.Body);
         page = await portal.Post("/Account/" + login, Portal.Fields(page, ("PIN", "246810")));
         Assert.Equal("/Account/Reset", page.Path);

@@ -7,13 +7,6 @@ namespace PasswordReset.Tests;
 /// <summary>The verification methods whose secret the portal keeps, encrypted: enrolment, then verification.</summary>
 public class SecretTests
 {
-    /// <summary>Enrols the user with these columns and returns the method's enrolment screen as it then opens.</summary>
-    static async Task<Portal.Page> Enroll(string user, int method, params (string, object)[] columns)
-    {
-        Portal.Enrolled(user, columns);
-        return await new Portal().Get($"/Enroll/RedirectByVerificationMethod?verificationMethod={method}&Username={Uri.EscapeDataString(user)}");
-    }
-
     static async Task<string> NewSecret(string action) =>
         (await new Portal().PostJson("/Enroll/" + action, ("username", "x"))).GetProperty("r").GetString();
 
@@ -31,7 +24,7 @@ public class SecretTests
     {
         var user = Portal.NewUser(8, enrolled: false);
         var secret = await NewSecret("GenerateRandom");
-        Assert.Contains($"value=\"{secret}\"", (await Enroll(user, 8, ("GoogleTFSecretKey", Portal.Encrypted(secret)))).Body);
+        Portal.Enrolled(user, ("GoogleTFSecretKey", Portal.Encrypted(secret)));
 
         var (portal, screen) = await Identify(user);
         var code = new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp();
@@ -49,7 +42,7 @@ public class SecretTests
     {
         var user = Portal.NewUser(1, enrolled: false);
         var secret = await NewSecret("GenerateRandomForOTP");
-        Assert.Contains($"value=\"{secret}\"", (await Enroll(user, 1, OtpSettings(secret, "TOTP", 0, 6))).Body);
+        Portal.Enrolled(user, OtpSettings(secret, "TOTP", 0, 6));
         var (portal, screen) = await Identify(user);
         Assert.Equal("/Account/Reset", (await Verify(portal, screen, "LoginOtp", new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp())).Path);
     }
@@ -59,7 +52,7 @@ public class SecretTests
     {
         var user = Portal.NewUser(1, enrolled: false);
         var secret = await NewSecret("GenerateRandomForOTP");
-        await Enroll(user, 1, OtpSettings(secret, "HOTP", 5, 8));
+        Portal.Enrolled(user, OtpSettings(secret, "HOTP", 5, 8));
         var code = new Hotp(Base32Encoding.ToBytes(secret), hotpSize: 8).ComputeHOTP(5);
         var (portal, screen) = await Identify(user);
         Assert.Equal("/Account/Reset", (await Verify(portal, screen, "LoginOtp", code)).Path);
@@ -71,7 +64,7 @@ public class SecretTests
     public async Task PinNumberEnrolThenVerify()
     {
         var user = Portal.NewUser(9, enrolled: false);
-        Assert.Contains("value=\"4321\"", (await Enroll(user, 9, ("PINNumber", Portal.Encrypted("4321")))).Body);
+        Portal.Enrolled(user, ("PINNumber", Portal.Encrypted("4321")));
         var (portal, screen) = await Identify(user);
         Assert.Contains("Incorrect PIN Number", (await Verify(portal, screen, "LoginPINNumberPost", "1234")).Body);
         Assert.Equal("/Account/Reset", (await Verify(portal, screen, "LoginPINNumberPost", "4321")).Path);
@@ -80,7 +73,7 @@ public class SecretTests
     static async Task<(Portal Portal, Portal.Page Screen)> QuestionsUser()
     {
         var user = Portal.NewUser(10, enrolled: false);
-        await Enroll(user, 10, ("Question1ID", 2), ("Question2ID", 3), ("Question3ID", 1),
+        Portal.Enrolled(user, ("Question1ID", 2), ("Question2ID", 3), ("Question3ID", 1),
             ("Answer1", Portal.Encrypted(System.Net.WebUtility.UrlEncode("Paris & Co"))), ("Answer2", Portal.Encrypted("Volvo")), ("Answer3", Portal.Encrypted("Rex")));
         return await Identify(user);
     }
@@ -126,7 +119,7 @@ public class SecretTests
     {
         var user = Portal.NewUser(7, enrolled: false);
         var address = user.Split('\\')[1] + "@mail.example";
-        Assert.Contains($"value=\"{address}\"", (await Enroll(user, 7, ("TempPinCodeEmailAddress", Portal.Encrypted(address)))).Body);
+        Portal.Enrolled(user, ("TempPinCodeEmailAddress", Portal.Encrypted(address)));
         var (portal, screen) = await Identify(user);
         Assert.Contains(address, screen.Body);
         return (portal, screen, address);

@@ -89,10 +89,14 @@ public class StartTests
     }
 
     [Fact]
-    public async Task EnrolmentSavesWithoutTheDirectorySignInAreRefused()
+    public async Task EnrolmentScreensAndSavesWithoutTheDirectorySignInAreRefused()
     {
-        var user = Portal.NewUser(2, enrolled: false);
+        var user = Portal.NewUser(9, enrolled: false);
         var portal = new Portal();
+        Portal.Execute("UPDATE PR_Users SET PINNumber = @p0 WHERE UserID = @p1", Portal.Encrypted("8642"), user);
+        var screen = await portal.Get("/Enroll/RedirectByVerificationMethod?verificationMethod=9&Username=" + Uri.EscapeDataString(user));
+        Assert.Equal("/Enroll", screen.Path);
+        Assert.DoesNotContain("8642", screen.Body);
         foreach (var save in new[] { "RadiusPost", "SecurIDPost", "AuthAnvilPost", "DuoPost", "SafeNetPost", "StandardPost", "GooglePost", "OtpPost", "TempPinCodePost", "QuestionAnswersPost" })
         {
             var reply = await portal.PostJson("/Enroll/" + save, ("Username", user), ("SID", "S-1-5-21-1"), ("SetUsername", "someone"), ("Password", "1234"),

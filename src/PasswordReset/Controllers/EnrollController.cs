@@ -497,6 +497,7 @@ namespace PasswordReset.Controllers
 
         public ActionResult RedirectByVerificationMethod(int verificationMethod, ResetModel model)
         {
+            if (!IsSignedIn(model.Username)) return RedirectToAction("Index");
             var strBuilder = new StringBuilder();
             var listUserAccounts = pObject.GetUserAccountInfo(model.Username);
 
