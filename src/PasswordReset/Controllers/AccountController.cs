@@ -244,7 +244,6 @@ namespace PasswordReset.Controllers
                             }
                         }
 
-                        // Checkpoint 3
                         if (matches > 1)
                         {
                             ViewBag.ErrorMessage = "Duplicate user found. Please use format domain\\username";
@@ -309,7 +308,6 @@ namespace PasswordReset.Controllers
                     }
                     else
                     {
-                        // Checkpoint 8
                         Session["LockOutCount"] = Convert.ToInt32(Session["LockOutCount"]) + 1;
                         if (Convert.ToInt32(Session["LockOutCount"]) > Convert.ToInt32(Session["PasswordResetBruteForceLockout"]))
                         {
@@ -323,7 +321,6 @@ namespace PasswordReset.Controllers
                     }
                 }
 
-                // Checkpoint 9
                 if (EnrollmentCheckCount.Count > 1)
                 {
                     ViewBag.ErrorMessage = "Duplicate users found – specify format of Domain\\Username";
@@ -338,10 +335,8 @@ namespace PasswordReset.Controllers
                     return View("Index");
                 }
 
-                // Checkpoint 2
                 if (EnrollmentCheckCount.Count == 0)
                 {
-                    // Checkpoint 4
                     Session["LockOutCount"] = Convert.ToInt32(Session["LockOutCount"]) + 1;
                     if (Convert.ToInt32(Session["LockOutCount"]) > Convert.ToInt32(Session["PasswordResetBruteForceLockout"]))
                     {
@@ -355,7 +350,6 @@ namespace PasswordReset.Controllers
 
                 if (EnrollmentCheckCount.Count == 1)
                 {
-                    // Checkpoint 5
                     if (model.Username.IndexOf('\\') > -1)
                     {
                         if (!Convert.ToBoolean(EnrollmentCheckCount[0].Enrolled))
@@ -381,7 +375,6 @@ namespace PasswordReset.Controllers
 
                         ViewBag.Username = model.Username;
 
-                        // Checkpoint 6
                         if (verificationMethod != 0)
                         {
                             model.VerificationMethod = verificationMethod;
