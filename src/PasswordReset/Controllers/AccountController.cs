@@ -73,7 +73,7 @@ namespace PasswordReset.Controllers
                         Session["PwnedCheck"] = SystemSettings[i].PwnedCheck != null && Convert.ToBoolean(SystemSettings[i].PwnedCheck);
 
                         // Show Domain Drop Down List
-                        model.ShowDomainList = (bool)SystemSettings[i].ShowDomainList;
+                        model.ShowDomainList = SystemSettings[i].ShowDomainList;
 
                         // Hide Exit Button - if clicking on the Exit button will redirect to an External website (i.e the Exit Button will be a Forgot My Password button)
                         Session["ExitReturnURL"] = SystemSettings[i].ExitReturnURL == null ? "" : HttpUtility.HtmlEncode(SystemSettings[i].ExitReturnURL.ToString());
@@ -165,7 +165,6 @@ namespace PasswordReset.Controllers
         public ActionResult Index(ResetModel model)
         {
             var sqlstring = new StringBuilder();
-            var sqlstring2 = new StringBuilder();
 
             var AuditActivityText = "";
             var username = "";
@@ -249,7 +248,6 @@ namespace PasswordReset.Controllers
                             ViewBag.ErrorMessage = "Duplicate user found. Please use format domain\\username";
 
                             sqlstring.Clear();
-                            AuditActivityText = "";
                             AuditActivityText = "Username of " + model.Username.ToLower() + " could not pass the Verification Screen as duplicate users were found";
                             AuditActivityIdentify = "Identification Failed";
 
@@ -270,7 +268,6 @@ namespace PasswordReset.Controllers
 
                             if (!Convert.ToBoolean(returnList[0].Enrolled))
                             {
-                                sqlstring2.Clear();
                                 AuditActivityText = "User " + returnList[0].FirstName + " " + returnList[0].Surname + "(" + model.Username + ") found in database, but cannot use Password Reset due to the user not completing the enrollment process";
                                 AuditActivityError = "Enrollment Error";
                                 pObject.InsertAuditRecordWithFirstAndSurname(AuditActivityText, AuditActivityError, model.Username.ToLower(), returnList[0].FirstName, returnList[0].Surname);
@@ -281,7 +278,6 @@ namespace PasswordReset.Controllers
                             var verificationMethod = pObject.QueryVerificationPolicyForUser(model.Username);
                             if (verificationMethod == 0)
                             {
-                                sqlstring2.Clear();
                                 AuditActivityError = "Verification Error";
                                 AuditActivityText = "User " + returnList[0].FirstName + " " + returnList[0].Surname + " (" + model.Username + ") does not have a Verification Policy assigned to their account.";
                                 pObject.InsertAuditRecordWithFirstAndSurname(AuditActivityText, AuditActivityError, model.Username.ToLower(), returnList[0].FirstName, returnList[0].Surname);
@@ -326,7 +322,6 @@ namespace PasswordReset.Controllers
                     ViewBag.ErrorMessage = "Duplicate users found – specify format of Domain\\Username";
 
                     sqlstring.Clear();
-                    AuditActivityText = "";
                     AuditActivityText = "Username of " + model.Username.ToLower() + " could not pass the Verification Screen as duplicate users were found";
                     AuditActivityIdentify = "Identification Failed";
 
@@ -354,7 +349,6 @@ namespace PasswordReset.Controllers
                     {
                         if (!Convert.ToBoolean(EnrollmentCheckCount[0].Enrolled))
                         {
-                            sqlstring2.Clear();
                             AuditActivityText = "User " + EnrollmentCheckCount[0].FirstName + " " + EnrollmentCheckCount[0].Surname + "(" + model.Username + ") found in database, but cannot use Password Reset due to the user not completing the enrollment process";
                             AuditActivityError = "Enrollment Error";
                             pObject.InsertAuditRecordWithFirstAndSurname(AuditActivityText, AuditActivityError, model.Username.ToLower(), EnrollmentCheckCount[0].FirstName, EnrollmentCheckCount[0].Surname);
@@ -366,7 +360,6 @@ namespace PasswordReset.Controllers
 
                         if (Convert.ToBoolean(EnrollmentCheckCount[0].Enrolled) && verificationMethod == 0)
                         {
-                            sqlstring2.Clear();
                             AuditActivityError = "Verification Error";
                             AuditActivityText = "User " + EnrollmentCheckCount[0].FirstName + " " + EnrollmentCheckCount[0].Surname + " (" + model.Username + ") does not have a Verification Policy assigned to their account.";
                             pObject.InsertAuditRecordWithFirstAndSurname(AuditActivityText, AuditActivityError, model.Username.ToLower(), EnrollmentCheckCount[0].FirstName, EnrollmentCheckCount[0].Surname);
@@ -422,7 +415,6 @@ namespace PasswordReset.Controllers
                                 ViewBag.ErrorMessage = "Duplicate user found. Please user format domain\\username";
 
                                 sqlstring.Clear();
-                                AuditActivityText = "";
                                 AuditActivityText = "Username of " + model.Username.ToLower() + " could not pass the Verification Screen as duplicate users were found";
                                 AuditActivityIdentify = "Identification Failed";
 
@@ -442,7 +434,6 @@ namespace PasswordReset.Controllers
 
                                 if (!Convert.ToBoolean(EnrollmentList[0].Enrolled))
                                 {
-                                    sqlstring2.Clear();
                                     AuditActivityText = "User " + EnrollmentList[0].FirstName + " " + EnrollmentList[0].Surname + "(" + model.Username + ") found in database, but cannot use Password Reset due to the user not completing the enrollment process";
                                     AuditActivityError = "Enrollment Error";
                                     pObject.InsertAuditRecordWithFirstAndSurname(AuditActivityText, AuditActivityError, model.Username.ToLower(), EnrollmentList[0].FirstName, EnrollmentList[0].Surname);
@@ -455,7 +446,6 @@ namespace PasswordReset.Controllers
                                 var verificationMethod = pObject.QueryVerificationPolicyForUser(model.Username);
                                 if (verificationMethod == 0)
                                 {
-                                    sqlstring2.Clear();
                                     AuditActivityError = "Verification Error";
                                     AuditActivityText = "User " + EnrollmentList[0].FirstName + " " + EnrollmentList[0].Surname + " (" + model.Username + ") does not have a Verification Policy assigned to their account.";
                                     pObject.InsertAuditRecordWithFirstAndSurname(AuditActivityText, AuditActivityError, model.Username.ToLower(), EnrollmentList[0].FirstName, EnrollmentList[0].Surname);
@@ -590,8 +580,7 @@ namespace PasswordReset.Controllers
 
             try
             {
-                string swt = verificationMethod.ToString();
-                switch (swt)
+                switch (verificationMethod.ToString())
                 {
                     case "1": // OTP                        
                         if (userSettings.Count > 0)
@@ -628,8 +617,7 @@ namespace PasswordReset.Controllers
                             ModelState.Clear();
                         }
 
-                        var duoResponseJson = pObject.GetDuoPushDevices(model.Username);
-                        model.PushDevicesList = duoResponseJson;
+                        model.PushDevicesList = pObject.GetDuoPushDevices(model.Username);
                         return View("Duo", model);
 
                     case "6": // Safenet
@@ -732,8 +720,7 @@ namespace PasswordReset.Controllers
         [HttpPost]
         public ActionResult VerifyPost(ResetModel model)
         {
-            var AuditActivityText = "";
-            AuditActivityText = "User " + model.Username + " successfully verified their account using the Verification.";
+            var AuditActivityText = "User " + model.Username + " successfully verified their account using the Verification.";
             AuditActivityIdentify = "Verification Successful";
             pObject.InsertAuditRecord(AuditActivityText, AuditActivityIdentify, model.Username.ToLower());
             return View("Reset", model);
@@ -822,7 +809,6 @@ namespace PasswordReset.Controllers
                 response.ReturnFlag = "F";
                 response.Success = false;
                 response.Message = "Account Unlock Failed";
-                sqlstring.Clear();
                 sqlstring = new StringBuilder();
                 var error = "Error Code = " + ex.Message + ", StackTrace = " + ex.StackTrace;
                 error = error.Replace("&", "").Replace("\r", "").Replace("\n", "").Replace("'", "''");
@@ -874,9 +860,8 @@ namespace PasswordReset.Controllers
 
             try
             {
-                var apiResponse = new JsonResponse();
                 //Takes the models username password and encodes them, this is then sent to the Password Reset Object to get the response.
-                apiResponse = pObject.CheckPassword(Url.Encode(model.Password), Url.Encode(model.Username));
+                var apiResponse = pObject.CheckPassword(Url.Encode(model.Password), Url.Encode(model.Username));
 
                 if (apiResponse.Success == true)
                 {
@@ -900,7 +885,7 @@ namespace PasswordReset.Controllers
                         response.Success = false;
                     }
 
-                    ResetPasswordSuccessful = ""; sqlstring.Clear();
+                    sqlstring.Clear();
                     ResetPasswordSuccessful = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ") successfully reset the password for their Active Directory account.";
                     pObject.InsertAuditRecordWithFirstAndSurname(ResetPasswordSuccessful, "Password Reset Successful - Password Reset Portal", model.Username.ToLower(), model.FirstName, model.Surname);
 
@@ -1069,8 +1054,7 @@ namespace PasswordReset.Controllers
             {
                 var sqlstring = new StringBuilder();
                 sqlstring.Clear();
-                var error = "";
-                error = jsonResult.Message;
+                var error = jsonResult.Message;
                 error = error.Replace("&", "").Replace("\r", "").Replace("\n", "").Replace("'", "''");
                 sqlstring.AppendFormat("INSERT INTO DebugInfo(DebugDateTime,Category,DebugInformation,EventType) VALUES('{0}','{1}','{2}','{3}')", DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"), "Password Reset Portal Error", error, "Error");
                 pObject.InsertRecordInDB(sqlstring.ToString());
@@ -1101,9 +1085,7 @@ namespace PasswordReset.Controllers
             var sqlstring = new StringBuilder();
             var auditXml = "";
 
-            model.Username = model.Username;
             model.Password = model.PIN;
-            model.VerificationMethod = model.VerificationMethod;
 
             var pinjsonResult = pObject.LoginPINNumber(model.Username, model.PIN, model.VerificationMethod);
             if (pinjsonResult.Success == true)
@@ -1146,9 +1128,7 @@ namespace PasswordReset.Controllers
             var sqlstring = new StringBuilder();
             var auditXml = "";
 
-            model.Username = model.Username;
             model.Password = model.PIN;
-            model.VerificationMethod = model.VerificationMethod;
             model.AuthAnvilUsername = pObject.GetUserAccountInfo(model.Username).Select(u => u.AuthAnvilUsername).FirstOrDefault();
 
             var aajsonResult = pObject.AuthAnvil(model.AuthAnvilUsername, model.PIN, model.VerificationMethod);
@@ -1189,7 +1169,6 @@ namespace PasswordReset.Controllers
         {
             var sqlstring = new StringBuilder();
             var auditXml = "";
-            model.Username = model.Username;
             model.Password = model.PIN;
 
             var rajsonResult = pObject.LoginGoogle(model.Username, model.PIN);
@@ -1570,9 +1549,7 @@ namespace PasswordReset.Controllers
             var sqlstring = new StringBuilder();
             var auditXml = "";
 
-            model.Username = model.Username;
             model.Password = model.PIN;
-            model.VerificationMethod = model.VerificationMethod;
             model.SafeNetUserName = pObject.GetUserAccountInfo(model.Username).Select(u => u.SafeNetUserName).FirstOrDefault();
 
             var sajsonResult = pObject.LoginSafeNet(model.SafeNetUserName, model.PIN, model.VerificationMethod);
@@ -1624,9 +1601,7 @@ namespace PasswordReset.Controllers
             var sqlstring = new StringBuilder();
             var auditXml = "";
             
-            model.Username = model.Username;
             model.Password = model.PIN;
-            model.VerificationMethod = model.VerificationMethod;
             var jsonResult = pObject.LoginOtp(model.Username, model.PIN, model.VerificationMethod);
             if (jsonResult.Success == true)
             {
@@ -1671,9 +1646,7 @@ namespace PasswordReset.Controllers
             var sqlstring = new StringBuilder();
             var auditXml = "";
             
-            model.Username = model.Username;
             model.Password = model.PIN;
-            model.VerificationMethod = model.VerificationMethod;
             model.RADIUSUserName = pObject.GetUserAccountInfo(model.Username).Select(u => u.RADIUSUserName).FirstOrDefault();
             var jsonResult = pObject.LoginRadius(model.RADIUSUserName, model.PIN, model.VerificationMethod);
             if (jsonResult.Success == true)
@@ -1714,9 +1687,7 @@ namespace PasswordReset.Controllers
             var sqlstring = new StringBuilder();
             var auditXml = "";
 
-            model.Username = model.Username;
             model.Password = model.PIN;
-            model.VerificationMethod = model.VerificationMethod;
             model.SecurIDUserID = pObject.GetUserAccountInfo(model.Username).Select(u => u.SecurIDUserID).FirstOrDefault(); // The SecurID user id is sent instead of model.RADIUSUserName
             var jsonResult = pObject.LoginSecurID(model.SecurIDUserID, model.PIN, model.VerificationMethod);
             if (jsonResult.Success == true)
@@ -1756,18 +1727,8 @@ namespace PasswordReset.Controllers
         {
             var sqlstring = new StringBuilder();
             var auditXml = "";
-            var jsonResult = new JsonResponse();
 
-            model.Username = model.Username;
-            model.Answer1 = model.Answer1;
-            model.Answer2 = model.Answer2;
-            model.Answer3 = model.Answer3;
-            model.Question1ID = model.Question1ID;
-            model.Question2ID = model.Question2ID;
-            model.Question3ID = model.Question3ID;
-            model.VerificationMethod = model.VerificationMethod;
-
-            jsonResult = pObject.LoginQuestionAnswers(model.Username, model.Question1ID, Url.Encode(model.Answer1), model.Question2ID, Url.Encode(model.Answer2), model.Question3ID, Url.Encode(model.Answer3));
+            var jsonResult = pObject.LoginQuestionAnswers(model.Username, model.Question1ID, Url.Encode(model.Answer1), model.Question2ID, Url.Encode(model.Answer2), model.Question3ID, Url.Encode(model.Answer3));
             if (jsonResult.Success == true)
             {
                 sqlstring.Clear();

@@ -198,7 +198,6 @@ namespace PasswordReset.Controllers
                             {
                                 ViewBag.ErrorMessage = "Duplicate user found. Please use format domain\\username";
                                 strBuilder.Clear();
-                                SenstiveData = "";
                                 SenstiveData = "User " + model.Username.ToLower() + " failed to authenticate their Active Directory account to finish the enrollment process as duplicate users were found";
                                 AuditActivityIdentify = " Enrollment Authentication Failed";
                                 pObject.InsertAuditRecordWithFirstAndSurname(SenstiveData, AuditActivityIdentify, model.Username.ToLower(), "", "");
@@ -273,7 +272,6 @@ namespace PasswordReset.Controllers
                     {
                         ViewBag.ErrorMessage = "Duplicate user found. Please use format domain\\username";
                         strBuilder.Clear();
-                        SenstiveData = "";
                         SenstiveData = "User " + model.Username.ToLower() + " failed to authenticate their Active Directory account to finish the enrollment process as duplicate users were found";
                         AuditActivityIdentify = " Enrollment Authentication Failed";
                         pObject.InsertAuditRecordWithFirstAndSurname(SenstiveData, AuditActivityIdentify, model.Username.ToLower(), "", "");
@@ -339,7 +337,6 @@ namespace PasswordReset.Controllers
                                 {
                                     ViewBag.ErrorMessage = "Duplicate user found. Please user format domain\\username";
                                     strBuilder.Clear();
-                                    SenstiveData = "";
                                     SenstiveData = "User " + model.Username.ToLower() + " failed to authenticate their Active Directory account to finish the enrollment process as duplicate users were found";
                                     AuditActivityIdentify = " Enrollment Authentication Failed";
                                     pObject.InsertAuditRecordWithFirstAndSurname(SenstiveData, AuditActivityIdentify, model.Username.ToLower(), "", "");
@@ -444,41 +441,31 @@ namespace PasswordReset.Controllers
 
         public void AddAuditRecordWrongUserNamePwd(string username)
         {
-            var strBuilder = new StringBuilder();
-            string SenstiveData = "";
-            SenstiveData = "User " + username + " failed to authenticate their Active Directory account to finish the enrollment process because Username or Password incorrect";
+            var SenstiveData = "User " + username + " failed to authenticate their Active Directory account to finish the enrollment process because Username or Password incorrect";
             AuditActivityIdentify = "Enrollment Authentication Failed";
             pObject.InsertAuditRecord(SenstiveData, AuditActivityIdentify, username.ToLower());
         }
         public void AddAuditRecordWrongUserNamePwdWithFirstName(string username, string firstname, string surname)
         {
-            var strBuilder = new StringBuilder();
-            string SenstiveData = "";
-            SenstiveData = "User " + firstname + " " + surname + " (" + username + ") failed to authenticate their Active Directory account to finish the enrollment process because Username or Password incorrect";
+            var SenstiveData = "User " + firstname + " " + surname + " (" + username + ") failed to authenticate their Active Directory account to finish the enrollment process because Username or Password incorrect";
             AuditActivityIdentify = "Enrollment Authentication Failed";
             pObject.InsertAuditRecordWithFirstAndSurname(SenstiveData, AuditActivityIdentify, username.ToLower(), firstname, surname);
         }
         public void AddAuditRecordAccountLocked(string username)
         {
-            var strBuilder = new StringBuilder();
-            string SenstiveData = "";
-            SenstiveData = "User " + username + " failed to authenticate their Active Directory account to finish the enrollment process because Account Locked Out";
+            var SenstiveData = "User " + username + " failed to authenticate their Active Directory account to finish the enrollment process because Account Locked Out";
             AuditActivityIdentify = "Enrollment Authentication Failed";
             pObject.InsertAuditRecord(SenstiveData, AuditActivityIdentify, username.ToLower());
         }
         public void AddAuditRecordAccountLockedWithFirstName(string username, string firstname, string surname)
         {
-            var strBuilder = new StringBuilder();
-            string SenstiveData = "";
-            SenstiveData = "User " + firstname + " " + surname + " (" + username + ") failed to authenticate their Active Directory account to finish the enrollment process because Account Locked Out";
+            var SenstiveData = "User " + firstname + " " + surname + " (" + username + ") failed to authenticate their Active Directory account to finish the enrollment process because Account Locked Out";
             AuditActivityIdentify = "Enrollment Authentication Failed";
             pObject.InsertAuditRecordWithFirstAndSurname(SenstiveData, AuditActivityIdentify, username.ToLower(), firstname, surname);
         }
         public void AddAuditRecordEnrollmentAuthSuccessfull(string username, string firstname, string surname)
         {
-            var strBuilder = new StringBuilder();
-            string SenstiveData = "";
-            SenstiveData = "User " + firstname + " " + surname + " (" + username + ") successfully authenticated their Active Directory account, allowing them to progress to the Enrollment screen";
+            var SenstiveData = "User " + firstname + " " + surname + " (" + username + ") successfully authenticated their Active Directory account, allowing them to progress to the Enrollment screen";
             AuditActivityIdentify = "Enrollment Authentication Successful";
             pObject.InsertAuditRecordWithFirstAndSurname(SenstiveData, AuditActivityIdentify, username.ToLower(), firstname, surname);
         }
@@ -498,7 +485,6 @@ namespace PasswordReset.Controllers
         public ActionResult RedirectByVerificationMethod(int verificationMethod, ResetModel model)
         {
             if (!IsSignedIn(model.Username)) return RedirectToAction("Index");
-            var strBuilder = new StringBuilder();
             var listUserAccounts = pObject.GetUserAccountInfo(model.Username);
 
             model.PinCodeLength = pObject.QueryVerificationPolicyForTempPinLength(verificationMethod);
@@ -517,20 +503,15 @@ namespace PasswordReset.Controllers
                         model.SID = listUserAccounts[0].SID;
                         model.FirstName = listUserAccounts[0].FirstName;
                         model.Surname = listUserAccounts[0].Surname;
-                        model.Username = model.Username;
 
                         if (listUserAccounts[0].OTPSecretKey != null)
                         {
                             string secretKey = this.ToHexString(listUserAccounts[0].OTPSecretKey);
                             string decryptedKey = pObject.GetOTPSecretKeyDecrypted(secretKey);
-                            string[] splitSecretValues = null;
-                            string keySecret = "";
-                            splitSecretValues = decryptedKey.Split('¿');
+                            var splitSecretValues = decryptedKey.Split('¿');
                             if (splitSecretValues.Length > 0)
                             {
-                                var keyValue = splitSecretValues[0];
-                                keySecret = splitSecretValues[1];
-                                model.PIN = keySecret;
+                                model.PIN = splitSecretValues[1];
                             }
                         }
                         ModelState.Clear();
@@ -544,7 +525,6 @@ namespace PasswordReset.Controllers
                         model.FirstName = listUserAccounts[0].FirstName;
                         model.Surname = listUserAccounts[0].Surname;
                         model.SetUsername = listUserAccounts[0].RADIUSUserName.ToString();
-                        model.Username = model.Username;
                         ModelState.Clear();
                     }
                     return View("Radius", model);
@@ -556,7 +536,6 @@ namespace PasswordReset.Controllers
                         model.FirstName = listUserAccounts[0].FirstName;
                         model.Surname = listUserAccounts[0].Surname;
                         model.SetUsername = listUserAccounts[0].SecurIDUserID.ToString();
-                        model.Username = model.Username;
                         ModelState.Clear();
                     }
                     return View("SecurID", model);
@@ -568,7 +547,6 @@ namespace PasswordReset.Controllers
                         model.FirstName = listUserAccounts[0].FirstName;
                         model.Surname = listUserAccounts[0].Surname;
                         model.SetUsername = listUserAccounts[0].AuthAnvilUsername.ToString();
-                        model.Username = model.Username;
                         ModelState.Clear();
                     }
                     return View("AuthAnvil", model);
@@ -580,7 +558,6 @@ namespace PasswordReset.Controllers
                         model.FirstName = listUserAccounts[0].FirstName;
                         model.Surname = listUserAccounts[0].Surname;
                         model.SetUsername = listUserAccounts[0].DuoUserName.ToString();
-                        model.Username = model.Username;
                         ModelState.Clear();
                     }
                     return View("Duo", model);
@@ -592,7 +569,6 @@ namespace PasswordReset.Controllers
                         model.FirstName = listUserAccounts[0].FirstName;
                         model.Surname = listUserAccounts[0].Surname;
                         model.SetUsername = listUserAccounts[0].SafeNetUserName.ToString();
-                        model.Username = model.Username;
                         ModelState.Clear();
                     }
                     return View("SafeNet", model);
@@ -605,19 +581,14 @@ namespace PasswordReset.Controllers
                         {
                             string tempEmailAddress = this.ToHexString(listUserAccounts[0].TempPinCodeEmailAddress);
                             string decryptedKey = pObject.GetTempEmailAddressDecrypted(tempEmailAddress);
-                            string[] splitSecretValues = null;
-                            string emailPIN = "";
-                            splitSecretValues = decryptedKey.Split('¿');
+                            var splitSecretValues = decryptedKey.Split('¿');
                             if (splitSecretValues.Length > 0)
                             {
-                                var keyValue = splitSecretValues[0];
-                                emailPIN = splitSecretValues[1];
-                                model.SetUsername = emailPIN;
+                                model.SetUsername = splitSecretValues[1];
                             }
                         }
                         model.FirstName = listUserAccounts[0].FirstName;
                         model.Surname = listUserAccounts[0].Surname;
-                        model.Username = model.Username;
                         model.SID = listUserAccounts[0].SID;
                         ModelState.Clear();
                     }
@@ -639,7 +610,6 @@ namespace PasswordReset.Controllers
                         model.FirstName = listUserAccounts[0].FirstName;
                         model.Surname = listUserAccounts[0].Surname;
                         model.SID = listUserAccounts[0].SID.ToString();
-                        model.Username = model.Username;
                         ModelState.Clear();
                     }
                     return View("Google", model);
@@ -653,21 +623,15 @@ namespace PasswordReset.Controllers
                         {
                             string secretKey = this.ToHexString(listUserAccounts[0].PINNumber);
                             string decryptedKey = pObject.GetPINNumberDecrypted(secretKey);
-                            string[] splitSecretValues = null;
-                            string keyPIN = "";
-                            splitSecretValues = decryptedKey.Split('¿');
+                            var splitSecretValues = decryptedKey.Split('¿');
                             if (splitSecretValues.Length > 0)
                             {
-                                var keyValue = splitSecretValues[0];
-                                keyPIN = splitSecretValues[1];
-                                model.PIN = keyPIN;
+                                model.PIN = splitSecretValues[1];
                             }
                         }
                         model.FirstName = listUserAccounts[0].FirstName;
                         model.Surname = listUserAccounts[0].Surname;
-                        model.Username = model.Username;
                         model.SID = listUserAccounts[0].SID.ToString();
-                        model.Username = model.Username;
                         ModelState.Clear();
                     }
                     return View("Standard", model);
@@ -678,12 +642,10 @@ namespace PasswordReset.Controllers
                     {
                         model.FirstName = listUserAccounts[0].FirstName;
                         model.Surname = listUserAccounts[0].Surname;
-                        model.Username = model.Username;
                         model.SID = listUserAccounts[0].SID;
                         ModelState.Clear();
                     }
-                    var QuestionModel = pObject.GetAllQuestions("Select * from [dbo].[PR_Questions]");
-                    model.QuestionsList = QuestionModel;
+                    model.QuestionsList = pObject.GetAllQuestions("Select * from [dbo].[PR_Questions]");
                     return View("QuestionAnswers", model);
                 #endregion
                 default:
@@ -697,7 +659,7 @@ namespace PasswordReset.Controllers
                 return null;
             if (hex.Length == 0)
                 return string.Empty;
-            var s = new System.Text.StringBuilder();
+            var s = new StringBuilder();
             foreach (byte b in hex)
             {
                 s.Append(b.ToString("x2"));
@@ -927,9 +889,7 @@ namespace PasswordReset.Controllers
 
         public void AddAuditRecordEnrollmentSuccessfull(string username, string VerificationMethod, string firstname, string lastname)
         {
-            var strBuilder = new StringBuilder();
-            string SenstiveData = "";
-            SenstiveData = "User " + firstname + " " + lastname + " (" + username + ")  successfully enrolled using the Verification Method - " + VerificationMethod;
+            var SenstiveData = "User " + firstname + " " + lastname + " (" + username + ")  successfully enrolled using the Verification Method - " + VerificationMethod;
             AuditActivityIdentify = "Enrollment Successful";
             pObject.InsertAuditRecordWithFirstAndSurname(SenstiveData, AuditActivityIdentify, username.ToLower(), firstname, lastname);
         }
