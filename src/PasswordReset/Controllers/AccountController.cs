@@ -640,8 +640,8 @@ namespace PasswordReset.Controllers
                             model.TempPinCodeExpires = Convert.ToInt32(getpinCodeExpirywithlength.Split('|')[1]);
                         }
 
-                        var setpasscodes = ToHexString(userSettings[0].TempPinCodeEmailAddress);
-                        model.DecryptedEmailAddress = pObject.GetTempEmailAddressDecrypted(setpasscodes);
+                        var tempEmailAddress = ToHexString(userSettings[0].TempPinCodeEmailAddress);
+                        model.DecryptedEmailAddress = pObject.GetTempEmailAddressDecrypted(tempEmailAddress);
                         if (model.DecryptedEmailAddress.Split('¿').Length > 1)
                             model.DecryptedEmailAddress = model.DecryptedEmailAddress.Split('¿')[1];
                         return View("TempPinCode", model);
@@ -942,26 +942,26 @@ namespace PasswordReset.Controllers
             var success = true;
 
             sqlstring.Append("SELECT BadPassword FROM [PR_BadPasswords]");
-            var List = pObject.GetBadPasswords(sqlstring.ToString());
+            var badPasswords = pObject.GetBadPasswords(sqlstring.ToString());
 
             sqlstring.Clear();
 
-            for (int i = 0; i < List.Count; i++)
+            for (int i = 0; i < badPasswords.Count; i++)
             {
-                if (List.Count > 0)
+                if (badPasswords.Count > 0)
                 {
                     if (Session["UseRegExMatchingBadPasswords"] != null)
                     {
                         if (Convert.ToBoolean(Session["UseRegExMatchingBadPasswords"]))
                         {
-                            if (Password.ToLower().IndexOf(List[i].BadPassword.ToString().ToLower()) != -1)
+                            if (Password.ToLower().IndexOf(badPasswords[i].BadPassword.ToLower()) != -1)
                             {
                                 success = false;
                             }
                         }
                         else
                         {
-                            if (List[i].BadPassword.ToString().ToLower() == Password.ToLower())
+                            if (badPasswords[i].BadPassword.ToLower() == Password.ToLower())
                             {
                                 success = false;
                             }
@@ -969,7 +969,7 @@ namespace PasswordReset.Controllers
                     }
                     else
                     {
-                        if (List[i].BadPassword.ToString().ToLower() == Password.ToLower())
+                        if (badPasswords[i].BadPassword.ToLower() == Password.ToLower())
                         {
                             success = false;
                         }
@@ -1020,8 +1020,8 @@ namespace PasswordReset.Controllers
             model.FirstName = FirstName;
             model.Surname = Surname;
             TempData["model"] = model;
-            var jsonRsult = pObject.LoginTempPincode(Username, (PinNumber).ToString(), setPin);
-            if (jsonRsult.Success == true)
+            var jsonResult = pObject.LoginTempPincode(Username, PinNumber, setPin);
+            if (jsonResult.Success == true)
             {
                 sqlstring.Clear();               
                 auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  successfully verified their account using the Verification Method of Email Temporary PIN Code.";
@@ -1030,10 +1030,10 @@ namespace PasswordReset.Controllers
             }
             else
             {
-                if (jsonRsult.ReturnFlag == "F")
+                if (jsonResult.ReturnFlag == "F")
                 {
                     sqlstring.Clear();
-                    var error = jsonRsult.Message;
+                    var error = jsonResult.Message;
                     error = error.Replace("&", "").Replace("\r", "").Replace("\n", "").Replace("'", "''");
                     sqlstring.AppendFormat("INSERT INTO DebugInfo(DebugDateTime,Category,DebugInformation,EventType) VALUES('{0}','{1}','{2}','{3}')", DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"), "Password Reset Portal Error", error, "Error");
                     pObject.InsertRecordInDB(sqlstring.ToString());
@@ -1043,7 +1043,7 @@ namespace PasswordReset.Controllers
                 auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  failed to verify their account using the Verification Method of Email Temporary PIN Code.";
                 pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Failed", model.Username.ToLower(), model.FirstName, model.Surname);
             }
-            return Json(jsonRsult);
+            return Json(jsonResult);
         }
 
         [HttpPost]
@@ -1171,8 +1171,8 @@ namespace PasswordReset.Controllers
             var auditXml = "";
             model.Password = model.PIN;
 
-            var rajsonResult = pObject.LoginGoogle(model.Username, model.PIN);
-            if (rajsonResult.Success == true)
+            var jsonResult = pObject.LoginGoogle(model.Username, model.PIN);
+            if (jsonResult.Success == true)
             {
                 sqlstring.Clear();
                 auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  successfully verified their account using the Verification Method of Google Authenticator Secret Key.";
@@ -1182,10 +1182,10 @@ namespace PasswordReset.Controllers
                 return RedirectToAction("Reset");
             }
 
-            if (rajsonResult.ReturnFlag == "F")
+            if (jsonResult.ReturnFlag == "F")
             {
                 sqlstring.Clear();
-                var error = rajsonResult.Message;
+                var error = jsonResult.Message;
                 error = error.Replace("&", "").Replace("\r", "").Replace("\n", "").Replace("'", "''");
                 sqlstring.AppendFormat("INSERT INTO DebugInfo(DebugDateTime,Category,DebugInformation,EventType) VALUES('{0}','{1}','{2}','{3}')", DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"), "Password Reset Portal Error", error, "Error");
                 pObject.InsertRecordInDB(sqlstring.ToString());
@@ -1194,7 +1194,7 @@ namespace PasswordReset.Controllers
             sqlstring.Clear();
             auditXml = "User " + model.FirstName + " " + model.Surname + "(" + model.Username + ")  failed to verify their account using the Verification Method of Google Authenticator Secret Key.";
             pObject.InsertAuditRecordWithFirstAndSurname(auditXml, "Verification Failed", model.Username.ToLower(), model.FirstName, model.Surname);
-            ViewBag.ErrorMessage = rajsonResult.Message;
+            ViewBag.ErrorMessage = jsonResult.Message;
             return View("Google", model);
         }
 
@@ -1259,7 +1259,7 @@ namespace PasswordReset.Controllers
 
             try
             {
-                var strFactor = 1;
+                var factor = 1;
                 var model = new ResetModel();
                 model.Username = pushUsername;
                 model.FirstName = pushFirstName;
@@ -1267,7 +1267,7 @@ namespace PasswordReset.Controllers
 
                 TempData["model"] = model;
 
-                var jsonResult = pObject.LoginDuoPush(strFactor, pushtxnid, pushUsername);
+                var jsonResult = pObject.LoginDuoPush(factor, pushtxnid, pushUsername);
                 if (jsonResult.Success == true)
                 {
                     sqlstring.Clear();
@@ -1313,7 +1313,7 @@ namespace PasswordReset.Controllers
 
             try
             {
-                var strFactor = 1;
+                var factor = 1;
                 var model = new ResetModel();
                 model.Username = Username;
                 model.FirstName = FirstName;
@@ -1321,7 +1321,7 @@ namespace PasswordReset.Controllers
 
                 TempData["model"] = model;
 
-                var jsonResult = pObject.LoginDuoCall(strFactor, txnid, Username);
+                var jsonResult = pObject.LoginDuoCall(factor, txnid, Username);
                 if (jsonResult.Success == true)
                 {
                     sqlstring.Clear();

@@ -118,7 +118,7 @@ namespace PasswordReset.Controllers
         public ActionResult Index(ResetModel model)
         {
             var strBuilder = new StringBuilder();
-            string SenstiveData = "";
+            string AuditActivityText = "";
             string username = "";
             try
             {
@@ -198,9 +198,9 @@ namespace PasswordReset.Controllers
                             {
                                 ViewBag.ErrorMessage = "Duplicate user found. Please use format domain\\username";
                                 strBuilder.Clear();
-                                SenstiveData = "User " + model.Username.ToLower() + " failed to authenticate their Active Directory account to finish the enrollment process as duplicate users were found";
+                                AuditActivityText = "User " + model.Username.ToLower() + " failed to authenticate their Active Directory account to finish the enrollment process as duplicate users were found";
                                 AuditActivityIdentify = " Enrollment Authentication Failed";
-                                pObject.InsertAuditRecordWithFirstAndSurname(SenstiveData, AuditActivityIdentify, model.Username.ToLower(), "", "");
+                                pObject.InsertAuditRecordWithFirstAndSurname(AuditActivityText, AuditActivityIdentify, model.Username.ToLower(), "", "");
                                 return View("Index");
                             }
 
@@ -272,9 +272,9 @@ namespace PasswordReset.Controllers
                     {
                         ViewBag.ErrorMessage = "Duplicate user found. Please use format domain\\username";
                         strBuilder.Clear();
-                        SenstiveData = "User " + model.Username.ToLower() + " failed to authenticate their Active Directory account to finish the enrollment process as duplicate users were found";
+                        AuditActivityText = "User " + model.Username.ToLower() + " failed to authenticate their Active Directory account to finish the enrollment process as duplicate users were found";
                         AuditActivityIdentify = " Enrollment Authentication Failed";
-                        pObject.InsertAuditRecordWithFirstAndSurname(SenstiveData, AuditActivityIdentify, model.Username.ToLower(), "", "");
+                        pObject.InsertAuditRecordWithFirstAndSurname(AuditActivityText, AuditActivityIdentify, model.Username.ToLower(), "", "");
                         return View("Index");
                     }
                     else if (checkEnrolled.Count == 1)
@@ -337,9 +337,9 @@ namespace PasswordReset.Controllers
                                 {
                                     ViewBag.ErrorMessage = "Duplicate user found. Please user format domain\\username";
                                     strBuilder.Clear();
-                                    SenstiveData = "User " + model.Username.ToLower() + " failed to authenticate their Active Directory account to finish the enrollment process as duplicate users were found";
+                                    AuditActivityText = "User " + model.Username.ToLower() + " failed to authenticate their Active Directory account to finish the enrollment process as duplicate users were found";
                                     AuditActivityIdentify = " Enrollment Authentication Failed";
-                                    pObject.InsertAuditRecordWithFirstAndSurname(SenstiveData, AuditActivityIdentify, model.Username.ToLower(), "", "");
+                                    pObject.InsertAuditRecordWithFirstAndSurname(AuditActivityText, AuditActivityIdentify, model.Username.ToLower(), "", "");
                                     return View("Index");
                                 }
                                 else if (getEnrolled.Count > 0)
@@ -430,9 +430,9 @@ namespace PasswordReset.Controllers
                 }
                 ViewBag.ErrorMessage = "An error occured while processing your request.";
                 strBuilder.Clear();
-                SenstiveData = "Error Code = " + ex.Message.ToString() + ", StackTrace = " + ex.StackTrace.ToString();
-                SenstiveData = SenstiveData.Replace("&", "").Replace("\r", "").Replace("\n", "").Replace("'", "''");
-                strBuilder.AppendFormat("INSERT INTO DebugInfo(DebugDateTime,Category,DebugInformation,EventType) VALUES('{0}','{1}','{2}','{3}')", DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"), "Password Reset Portal Error", SenstiveData, "Error");
+                AuditActivityText = "Error Code = " + ex.Message.ToString() + ", StackTrace = " + ex.StackTrace.ToString();
+                AuditActivityText = AuditActivityText.Replace("&", "").Replace("\r", "").Replace("\n", "").Replace("'", "''");
+                strBuilder.AppendFormat("INSERT INTO DebugInfo(DebugDateTime,Category,DebugInformation,EventType) VALUES('{0}','{1}','{2}','{3}')", DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"), "Password Reset Portal Error", AuditActivityText, "Error");
                 pObject.InsertRecordInDB(strBuilder.ToString());
                 return RedirectToAction("GenericError", "Error");
             }
@@ -441,33 +441,33 @@ namespace PasswordReset.Controllers
 
         public void AddAuditRecordWrongUserNamePwd(string username)
         {
-            var SenstiveData = "User " + username + " failed to authenticate their Active Directory account to finish the enrollment process because Username or Password incorrect";
+            var AuditActivityText = "User " + username + " failed to authenticate their Active Directory account to finish the enrollment process because Username or Password incorrect";
             AuditActivityIdentify = "Enrollment Authentication Failed";
-            pObject.InsertAuditRecord(SenstiveData, AuditActivityIdentify, username.ToLower());
+            pObject.InsertAuditRecord(AuditActivityText, AuditActivityIdentify, username.ToLower());
         }
         public void AddAuditRecordWrongUserNamePwdWithFirstName(string username, string firstname, string surname)
         {
-            var SenstiveData = "User " + firstname + " " + surname + " (" + username + ") failed to authenticate their Active Directory account to finish the enrollment process because Username or Password incorrect";
+            var AuditActivityText = "User " + firstname + " " + surname + " (" + username + ") failed to authenticate their Active Directory account to finish the enrollment process because Username or Password incorrect";
             AuditActivityIdentify = "Enrollment Authentication Failed";
-            pObject.InsertAuditRecordWithFirstAndSurname(SenstiveData, AuditActivityIdentify, username.ToLower(), firstname, surname);
+            pObject.InsertAuditRecordWithFirstAndSurname(AuditActivityText, AuditActivityIdentify, username.ToLower(), firstname, surname);
         }
         public void AddAuditRecordAccountLocked(string username)
         {
-            var SenstiveData = "User " + username + " failed to authenticate their Active Directory account to finish the enrollment process because Account Locked Out";
+            var AuditActivityText = "User " + username + " failed to authenticate their Active Directory account to finish the enrollment process because Account Locked Out";
             AuditActivityIdentify = "Enrollment Authentication Failed";
-            pObject.InsertAuditRecord(SenstiveData, AuditActivityIdentify, username.ToLower());
+            pObject.InsertAuditRecord(AuditActivityText, AuditActivityIdentify, username.ToLower());
         }
         public void AddAuditRecordAccountLockedWithFirstName(string username, string firstname, string surname)
         {
-            var SenstiveData = "User " + firstname + " " + surname + " (" + username + ") failed to authenticate their Active Directory account to finish the enrollment process because Account Locked Out";
+            var AuditActivityText = "User " + firstname + " " + surname + " (" + username + ") failed to authenticate their Active Directory account to finish the enrollment process because Account Locked Out";
             AuditActivityIdentify = "Enrollment Authentication Failed";
-            pObject.InsertAuditRecordWithFirstAndSurname(SenstiveData, AuditActivityIdentify, username.ToLower(), firstname, surname);
+            pObject.InsertAuditRecordWithFirstAndSurname(AuditActivityText, AuditActivityIdentify, username.ToLower(), firstname, surname);
         }
         public void AddAuditRecordEnrollmentAuthSuccessfull(string username, string firstname, string surname)
         {
-            var SenstiveData = "User " + firstname + " " + surname + " (" + username + ") successfully authenticated their Active Directory account, allowing them to progress to the Enrollment screen";
+            var AuditActivityText = "User " + firstname + " " + surname + " (" + username + ") successfully authenticated their Active Directory account, allowing them to progress to the Enrollment screen";
             AuditActivityIdentify = "Enrollment Authentication Successful";
-            pObject.InsertAuditRecordWithFirstAndSurname(SenstiveData, AuditActivityIdentify, username.ToLower(), firstname, surname);
+            pObject.InsertAuditRecordWithFirstAndSurname(AuditActivityText, AuditActivityIdentify, username.ToLower(), firstname, surname);
         }
 
         public static string GetLocalIPAddress()
@@ -889,9 +889,9 @@ namespace PasswordReset.Controllers
 
         public void AddAuditRecordEnrollmentSuccessfull(string username, string VerificationMethod, string firstname, string lastname)
         {
-            var SenstiveData = "User " + firstname + " " + lastname + " (" + username + ")  successfully enrolled using the Verification Method - " + VerificationMethod;
+            var AuditActivityText = "User " + firstname + " " + lastname + " (" + username + ")  successfully enrolled using the Verification Method - " + VerificationMethod;
             AuditActivityIdentify = "Enrollment Successful";
-            pObject.InsertAuditRecordWithFirstAndSurname(SenstiveData, AuditActivityIdentify, username.ToLower(), firstname, lastname);
+            pObject.InsertAuditRecordWithFirstAndSurname(AuditActivityText, AuditActivityIdentify, username.ToLower(), firstname, lastname);
         }
 
 
