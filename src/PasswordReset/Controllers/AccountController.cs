@@ -137,12 +137,12 @@ namespace PasswordReset.Controllers
             }
             catch (Exception ex)
             {
-                Session["GenericError"] = ex.Message.ToString();
+                Session["GenericError"] = ex.Message;
                 if (ex.InnerException != null) Session["GenericErrorInner"] = ex.InnerException;
 
                 //Build the SQL string to record the error in the [DebugInfo] Table
                 sqlstring.Clear();
-                string error = "Error Code = " + ex.Message.ToString() + ", StackTrace = " + ex.StackTrace.ToString();
+                string error = "Error Code = " + ex.Message + ", StackTrace = " + ex.StackTrace;
                 error = error.Replace("&", "").Replace("\r", "").Replace("\n", "").Replace("'", "''");
                 sqlstring.AppendFormat("INSERT INTO DebugInfo(DebugDateTime,Category,DebugInformation,EventType) VALUES('{0}','{1}','{2}','{3}')", DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"), "Password Reset Portal Error", error, "Error");
 
@@ -679,7 +679,7 @@ namespace PasswordReset.Controllers
             }
             catch (Exception ex)
             {
-                var error = ex.Message.ToString();
+                var error = ex.Message;
                 if ((verificationMethod.ToString() == "10") & (error.ToLower()).Contains("object reference not set to an instance of an object"))
                 {
                     return RedirectToAction("EnrollmentError", "Error");
@@ -1431,7 +1431,7 @@ namespace PasswordReset.Controllers
             }
             catch (Exception ex)
             {
-                Session["GenericError"] = ex.Message.ToString();
+                Session["GenericError"] = ex.Message;
                 if (ex.InnerException != null) Session["GenericErrorInner"] = ex.InnerException;
 
                 sqlstring.Clear();
@@ -1467,7 +1467,7 @@ namespace PasswordReset.Controllers
             }
             catch (Exception ex)
             {
-                Session["GenericError"] = ex.Message.ToString();
+                Session["GenericError"] = ex.Message;
                 if (ex.InnerException != null) Session["GenericErrorInner"] = ex.InnerException;
 
                 sqlstring.Clear();
@@ -1525,7 +1525,7 @@ namespace PasswordReset.Controllers
             }
             catch (Exception ex)
             {
-                Session["GenericError"] = ex.Message.ToString();
+                Session["GenericError"] = ex.Message;
                 if (ex.InnerException != null) Session["GenericErrorInner"] = ex.InnerException;
 
                 sqlstring.Clear();

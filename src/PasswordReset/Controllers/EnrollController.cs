@@ -91,14 +91,14 @@ namespace PasswordReset.Controllers
             }
             catch (Exception ex)
             {
-                Session["GenericError"] = ex.Message.ToString();
+                Session["GenericError"] = ex.Message;
                 if (ex.InnerException != null)
                 {
                     Session["GenericErrorInner"] = ex.InnerException;
                 }
 
                 strBuilder.Clear();
-                string innerException = "Error Code = " + ex.Message.ToString() + ", StackTrace = " + ex.StackTrace.ToString();
+                string innerException = "Error Code = " + ex.Message + ", StackTrace = " + ex.StackTrace;
                 innerException = innerException.Replace("&", "").Replace("\r", "").Replace("\n", "").Replace("'", "''");
                 strBuilder.AppendFormat("INSERT INTO DebugInfo(DebugDateTime,Category,DebugInformation,EventType) VALUES('{0}','{1}','{2}','{3}')", DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"), "Password Reset Portal Error", innerException, "Error");
                 try
@@ -423,14 +423,14 @@ namespace PasswordReset.Controllers
             }
             catch (System.Exception ex)
             {
-                Session["GenericError"] = ex.Message.ToString();
+                Session["GenericError"] = ex.Message;
                 if (ex.InnerException != null)
                 {
                     Session["GenericErrorInner"] = ex.InnerException;
                 }
                 ViewBag.ErrorMessage = "An error occured while processing your request.";
                 strBuilder.Clear();
-                AuditActivityText = "Error Code = " + ex.Message.ToString() + ", StackTrace = " + ex.StackTrace.ToString();
+                AuditActivityText = "Error Code = " + ex.Message + ", StackTrace = " + ex.StackTrace;
                 AuditActivityText = AuditActivityText.Replace("&", "").Replace("\r", "").Replace("\n", "").Replace("'", "''");
                 strBuilder.AppendFormat("INSERT INTO DebugInfo(DebugDateTime,Category,DebugInformation,EventType) VALUES('{0}','{1}','{2}','{3}')", DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"), "Password Reset Portal Error", AuditActivityText, "Error");
                 pObject.InsertRecordInDB(strBuilder.ToString());
